@@ -229,7 +229,7 @@ namespace FileLinkUI
             System.Windows.Shapes.Path arrow = new System.Windows.Shapes.Path
             {
                 Data = System.Windows.Media.Geometry.Parse("M3 9h9l-2.4-2.4L11 5.2 15.8 10 11 14.8 9.6 13.4 12 11H3zM18 14h-6l2.4 2.4L13 17.8 8.2 13 13 8.2l1.4 1.4L12 12h6z"),
-                Fill = this.Hex("#FF06121A"),
+                Fill = Hex("#FF06121A"),
                 Width = 12,
                 Height = 12,
                 Stretch = System.Windows.Media.Stretch.Uniform,
@@ -242,7 +242,7 @@ namespace FileLinkUI
                 Text = "确认连接",
                 FontSize = 12,
                 FontWeight = FontWeights.Bold,
-                Foreground = this.Hex("#FF06121A"),
+                Foreground = Hex("#FF06121A"),
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(this.gateOkLabel, 1);

@@ -1,0 +1,1 @@
+namespace FileLinkUI { class PunchState {} }
