@@ -629,7 +629,7 @@ namespace FileLinkUI
             // The rejection goes out both through signalling and, when a link exists, as a type 10
             // frame.
             PostSignal(t.PeerId, "offerno", no);
-            if (l != null) SendJson(l, 10, FidPayload(t.Fid));
+            if (l != null) SendJson(l, 10, FidDict(t.Fid));
             Log("已拒绝：" + t.Name);
             TasksDirty();
         }
