@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -31,6 +32,98 @@ public class EngineTests
             string log = Loopback.TempLog("punchtest.log");
             Assert.Equal(0, Engine.PunchTestRun(srv.Url, log, 0, false, 1));
             Assert.Contains("PUNCHTEST PASS", File.ReadAllText(log));
+        }
+    }
+}
+
+public class EngineRuleTests
+{
+    static Engine Started(SignalServer srv, string recvDir, string store, List<Xfer> offers)
+    {
+        var e = new Engine(new List<Peer>(), new List<Xfer>());
+        e.IdOverride = "r" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+        e.StoreOverride = store;
+        e.TestLoopback = true;
+        if (offers != null) e.OfferEvt += t => offers.Add(t);
+        e.Start(srv.Url, "rules", "R", recvDir, false);
+        return e;
+    }
+
+    [Fact]
+    public void OfferResumesFromOwnPartFileAndCancelOrRejectDeletesIt()
+    {
+        string dir = Path.GetDirectoryName(Loopback.TempLog("x"));
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(Path.Combine(dir, "a.bin.p2p-part"), new byte[300]);
+        File.WriteAllText(Path.Combine(dir, "a.bin.p2p-part.fid"), "fidA");
+        File.WriteAllBytes(Path.Combine(dir, "b.bin.p2p-part"), new byte[300]);
+        File.WriteAllText(Path.Combine(dir, "b.bin.p2p-part.fid"), "other");
+        var offers = new List<Xfer>();
+        using (var srv = new SignalServer(Loopback.FreePort()))
+        {
+            Engine e = Started(srv, dir, null, offers);
+            try
+            {
+                e.TestRemoteOffer("p1", "P", "fidA", "a.bin", 1000);
+                e.TestRemoteOffer("p1", "P", "fidB", "b.bin", 1000);
+                Assert.Equal(2, offers.Count);
+                Assert.Equal("wait", offers[0].State);
+                Assert.Equal(300, offers[0].Bytes);
+                Assert.Equal(0, offers[1].Bytes);
+
+                e.CancelTransfer(offers[0]);
+                Assert.Equal("fail", offers[0].State);
+                Assert.False(File.Exists(Path.Combine(dir, "a.bin.p2p-part")));
+                e.RejectOffer(offers[1]);
+                Assert.True(offers[1].Rejected);
+                Assert.False(File.Exists(Path.Combine(dir, "b.bin.p2p-part")));
+
+                // A new offer of a failed task comes back waiting for a decision.
+                e.TestRemoteOffer("p1", "P", "fidA", "a.bin", 1000);
+                Assert.Equal("wait", offers[0].State);
+                Assert.Equal(3, offers.Count);
+            }
+            finally { e.Stop(); }
+        }
+    }
+
+    [Fact]
+    public void TaskStoreRestoresUnfinishedAsResumeAndKeepsOneRowPerFile()
+    {
+        string store = Loopback.TempLog("tasks.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(store));
+        string dir = Path.GetDirectoryName(store);
+        using (var srv = new SignalServer(Loopback.FreePort()))
+        {
+            Engine a = Started(srv, dir, store, null);
+            a.Tasks.Add(new Xfer { Fid = "f1", Name = "one", Dir = 0, State = "run", Size = 100, Bytes = 50, LocalPath = "/x/one" });
+            a.Tasks.Add(new Xfer { Fid = "f2", Name = "two", Dir = 1, State = "fail", Size = 10 });
+            a.Tasks.Add(new Xfer { Fid = "f2", Name = "two", Dir = 1, State = "done", Size = 10 });
+            a.SaveTasks();
+            a.Stop();
+
+            Engine b = Started(srv, dir, store, null);
+            b.Stop();
+            Assert.Equal(2, b.Tasks.Count);
+            Assert.Equal("resume", b.Tasks[0].State);
+            Assert.Equal(50.0, b.Tasks[0].Progress);
+            Assert.Equal("/x/one", b.Tasks[0].LocalPath);
+            Assert.Equal("done", b.Tasks[1].State);
+        }
+    }
+
+    [Fact]
+    public void RetryOfSendWhoseSourceIsGoneFails()
+    {
+        using (var srv = new SignalServer(Loopback.FreePort()))
+        {
+            Engine e = Started(srv, Path.GetTempPath(), null, null);
+            var t = new Xfer { Fid = "f", Name = "gone", Dir = 0, State = "resume", LocalPath = "/nonexistent/gone" };
+            e.Tasks.Add(t);
+            e.Retry(t);
+            e.Stop();
+            Assert.Equal("fail", t.State);
+            Assert.Contains("源文件已不存在", t.Err);
         }
     }
 }
