@@ -68,6 +68,7 @@ namespace FileLinkUI
                         // 暂停直接在收包线程里切；断开和重启放到别的线程
                         if (runPause) { paused = true; bh.TogglePause(t); }
                         else if (runResume) new Thread(() => bh.Hangup(a.MyId)) { IsBackground = true }.Start();
+                        else bh.TogglePause(t);    // 重启前先停住，免得回环上没等重启就已传完
                     };
                 a.SendFiles(b.MyId, new string[] { src });
                 Xfer send = null;

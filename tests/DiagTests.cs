@@ -10,7 +10,6 @@ public class DiagTests
         using (var srv = new SignalServer(Loopback.FreePort()))
         {
             string log = Loopback.TempLog("netdiag.log");
-            Directory.CreateDirectory(Path.GetDirectoryName(log));
             Assert.Equal(0, NetDiag.Run(srv.Url, null, 0, log));
             string text = File.ReadAllText(log);
             Assert.Contains("映射端口(串行)", text);
@@ -22,7 +21,6 @@ public class DiagTests
     public void UdpStreamDeliversDataIntactUnderLoss()
     {
         string log = Loopback.TempLog("udptest.log");
-        Directory.CreateDirectory(Path.GetDirectoryName(log));
         Assert.Equal(0, UdpTest.Run(8, 3, log));
     }
 
@@ -30,7 +28,6 @@ public class DiagTests
     public void SprayPunchFindsRealPortBehindWrongOne()
     {
         string log = Loopback.TempLog("spraytest.log");
-        Directory.CreateDirectory(Path.GetDirectoryName(log));
         Assert.Equal(0, UdpTest.SprayRun(log));
     }
 }

@@ -5,6 +5,9 @@ using System.Net.Sockets;
 using FileLinkUI;
 using Xunit;
 
+// The tests share loopback ports, static engine state and timing, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class Loopback
 {
     public static int FreePort()
@@ -18,7 +21,9 @@ public class Loopback
 
     public static string TempLog(string name)
     {
-        return Path.Combine(Path.GetTempPath(), "filelink-tests", System.Guid.NewGuid().ToString("N"), name);
+        string dir = Path.Combine(Path.GetTempPath(), "filelink-tests", System.Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return Path.Combine(dir, name);
     }
 }
 
@@ -53,7 +58,6 @@ public class EngineRuleTests
     public void OfferResumesFromOwnPartFileAndCancelOrRejectDeletesIt()
     {
         string dir = Path.GetDirectoryName(Loopback.TempLog("x"));
-        Directory.CreateDirectory(dir);
         File.WriteAllBytes(Path.Combine(dir, "a.bin.p2p-part"), new byte[300]);
         File.WriteAllText(Path.Combine(dir, "a.bin.p2p-part.fid"), "fidA");
         File.WriteAllBytes(Path.Combine(dir, "b.bin.p2p-part"), new byte[300]);
@@ -91,7 +95,6 @@ public class EngineRuleTests
     public void TaskStoreRestoresUnfinishedAsResumeAndKeepsOneRowPerFile()
     {
         string store = Loopback.TempLog("tasks.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(store));
         string dir = Path.GetDirectoryName(store);
         using (var srv = new SignalServer(Loopback.FreePort()))
         {

@@ -71,7 +71,6 @@ public class SelfTestTests
     public void Sha256FileIsHexOfContents()
     {
         string p = Loopback.TempLog("a.bin");
-        Directory.CreateDirectory(Path.GetDirectoryName(p));
         File.WriteAllText(p, "abc");
         Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", SelfTest.Sha256File(p).ToLowerInvariant());
     }
