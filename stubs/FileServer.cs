@@ -28,15 +28,19 @@ public sealed class FileServer : IDisposable
         {
             HttpListenerContext c;
             try { c = http.GetContext(); } catch (Exception) { return; }
-            string p = Path.Combine(root, Path.GetFileName(Uri.UnescapeDataString(c.Request.Url.AbsolutePath)));
-            if (File.Exists(p))
+            try
             {
-                byte[] b = File.ReadAllBytes(p);
-                c.Response.ContentLength64 = b.Length;
-                c.Response.OutputStream.Write(b, 0, b.Length);
+                string p = Path.Combine(root, Path.GetFileName(Uri.UnescapeDataString(c.Request.Url.AbsolutePath)));
+                if (File.Exists(p))
+                {
+                    byte[] b = File.ReadAllBytes(p);
+                    c.Response.ContentLength64 = b.Length;
+                    c.Response.OutputStream.Write(b, 0, b.Length);
+                }
+                else c.Response.StatusCode = 404;
+                c.Response.Close();
             }
-            else c.Response.StatusCode = 404;
-            c.Response.Close();
+            catch (Exception) { }   // the client went away or the server stopped
         }
     }
 }

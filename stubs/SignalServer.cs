@@ -38,7 +38,8 @@ public sealed class SignalServer : IDisposable
         {
             HttpListenerContext c;
             try { c = http.GetContext(); } catch (Exception) { return; }
-            ThreadPool.QueueUserWorkItem(_ => Handle(c));
+            // A reply still being written when the server stops is dropped.
+            ThreadPool.QueueUserWorkItem(_ => { try { Handle(c); } catch (Exception) { } });
         }
     }
 
