@@ -247,6 +247,9 @@ namespace FileLinkUI
                     {
                         // 已接受过的请求再次到达：把 .p2p-part 的已写字节接上，
                         // 回复带断点的接受，让发送端从断点续传。
+                        // The same offer also comes over the link (RunSendCore); when that one won
+                        // the race and receiving has started on a live link, this copy is ignored.
+                        if (t.StartSent && GetLink(from) != null) return;
                         long d2 = 0;
                         string pp = t.LocalPath;
                         try

@@ -81,7 +81,7 @@ namespace FileLinkUI
                     {
                         Xfer rt = Find(b, name, 1);
                         Thread.Sleep(1500);
-                        if (rt == null || !rt.Paused || send.State == "done") { why = "暂停未生效"; goto done; }
+                        if (rt == null || rt.State != "pause" || send.State == "done") { why = "暂停未生效"; goto done; }
                         rep.AppendLine("暂停 : 已停在 " + rt.Bytes + " 字节");
                         b.TogglePause(rt);
                     }
