@@ -786,7 +786,7 @@ namespace FileLinkUI
                     // Only a packet whose byte at index 2 equals 1 and whose sequence (bytes 11
                     // to 14) is 0 may create a session. Other packets for unknown sessions, such
                     // as data still in flight from a link just closed, are dropped.
-                    if (d[2] != 1 || d[11] != 0 || d[12] != 0 || d[13] != 0 || d[14] != 0) return;
+                    if (d[2] != 1 || UdpStream.GetInt(d, 11) != 0) return;
                     st = GetOrCreateSession(sid, from, via);
                     fresh = true;
                 }

@@ -358,7 +358,7 @@ namespace FileLinkUI
             // Big-endian: 258 becomes 00 00 01 02.
             b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v;
         }
-        private static int GetInt(byte[] b, int o)
+        internal static int GetInt(byte[] b, int o)
         {
             // Inverse of PutInt, reading four bytes big-endian.
             return b[o] << 24 | b[o + 1] << 16 | b[o + 2] << 8 | b[o + 3];
