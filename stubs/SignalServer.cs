@@ -10,40 +10,18 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 
-public sealed class SignalServer : IDisposable
+public sealed class SignalServer : LoopbackServer
 {
     class Member { public string S = ""; public JsonNode Info; public DateTime Seen; public JsonArray Queue = new JsonArray(); }
 
     readonly Dictionary<string, Dictionary<string, Member>> rooms = new Dictionary<string, Dictionary<string, Member>>();
     readonly HashSet<string> kicked = new HashSet<string>();
-    readonly HttpListener http = new HttpListener();
-    public readonly int Port;
     public string Url { get { return "http://127.0.0.1:" + Port; } }
 
-    public SignalServer(int port)
-    {
-        Port = port;
-        http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        http.Start();
-        new Thread(Serve) { IsBackground = true }.Start();
-    }
+    public SignalServer(int port) : base(port) { }
 
-    public void Dispose() { try { http.Stop(); } catch (Exception) { } }
-
-    void Serve()
-    {
-        while (http.IsListening)
-        {
-            HttpListenerContext c;
-            try { c = http.GetContext(); } catch (Exception) { return; }
-            // A reply still being written when the server stops is dropped.
-            ThreadPool.QueueUserWorkItem(_ => { try { Handle(c); } catch (Exception) { } });
-        }
-    }
-
-    void Handle(HttpListenerContext c)
+    protected override void Handle(HttpListenerContext c)
     {
         string body = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
         JsonObject reply;
