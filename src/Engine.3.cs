@@ -392,6 +392,9 @@ namespace FileLinkUI
             if (t != null)
             {
                 if (t.Cancelled) return;
+                // The sender streams only the file it last offered on the link, so data frames
+                // that follow belong to this task.
+                l.CurrentIncoming = t;
                 // A task never accepted or one that failed is reset to wait, its handle closed and
                 // its offset taken from disk, then offered again for acceptance.
                 if (!t.Accepted || t.State == "fail")
@@ -443,6 +446,7 @@ namespace FileLinkUI
             t.Progress = size > 0 ? (resumeOff * 100.0 / size) : 0;
             // New tasks go to the front so the newest appear first.
             lock (taskLock) { Tasks.Insert(0, t); }
+            l.CurrentIncoming = t;
             TasksDirty();
             if (resumeOff > 0) Log("发现断点 " + resumeOff / 1048576 + "MB · " + safe);
             if (autoAccept) AcceptOffer(t);
@@ -528,8 +532,8 @@ namespace FileLinkUI
         private void BeginReceive(Xfer t, Link l)
         {
             if (t == null || l == null) return;
-            // Once the start frame has gone out, only the link's current incoming task is set.
-            if (t.StartSent) { l.CurrentIncoming = t; return; }
+            // A start frame goes out once; the link's current incoming task is set by OnMeta.
+            if (t.StartSent) return;
             try
             {
                 string parent = Path.GetDirectoryName(t.LocalPath);
@@ -578,7 +582,6 @@ namespace FileLinkUI
                 t.HashBytes = t.Bytes;
             }
             catch (Exception ex) { t.State = "fail"; t.Err = "无法写入：" + Short(ex.Message); TasksDirty(); Toast("无法写入接收目录：" + Short(ex.Message)); return; }
-            l.CurrentIncoming = t;
             Dictionary<string, object> st = new Dictionary<string, object>();
             st["fid"] = t.Fid; st["offset"] = t.Bytes;
             // The sender reads this offset in the type 3 branch of Dispatch and starts from there.

@@ -115,6 +115,55 @@ public class EngineRuleTests
         }
     }
 
+    static bool Until(int seconds, System.Func<bool> ok)
+    {
+        for (int i = 0; i < seconds * 10 && !ok(); i++) System.Threading.Thread.Sleep(100);
+        return ok();
+    }
+
+    [Fact]
+    public void OffersAcceptedTogetherEachArriveWholeAndRejectedIsNotWritten()
+    {
+        string src = Path.GetDirectoryName(Loopback.TempLog("x")), dir = Path.GetDirectoryName(Loopback.TempLog("x"));
+        string[] names = { "photo.jpg", "notes.txt", "reject-me.bin" };
+        int[] sizes = { 300000, 1234, 5000 };
+        string[] paths = new string[3];
+        for (int i = 0; i < 3; i++)
+        {
+            var data = new byte[sizes[i]];
+            new System.Random(i).NextBytes(data);
+            File.WriteAllBytes(paths[i] = Path.Combine(src, names[i]), data);
+        }
+        var offers = new List<Xfer>();
+        using (var srv = new SignalServer(Loopback.FreePort()))
+        {
+            Engine a = Started(srv, src, null, null), b = Started(srv, dir, null, offers);
+            try
+            {
+                Assert.True(Until(20, () => a.FindPeer(b.MyId) != null && b.FindPeer(a.MyId) != null));
+                a.Engage(b.MyId); b.Engage(a.MyId);
+                Assert.True(Until(30, () => a.LinkReady(b.MyId) && b.LinkReady(a.MyId)));
+                a.SendFiles(b.MyId, paths);
+                // Each file is offered once through signalling; a fourth offer is the first file's
+                // link copy, after which the card accepts all at once.
+                Assert.True(Until(30, () => offers.Count > 3 && b.Snapshot().FindAll(x => x.Dir == 1).Count == 3));
+                Xfer[] got = new Xfer[3];
+                foreach (Xfer x in b.Snapshot()) if (x.Dir == 1) got[System.Array.IndexOf(names, x.Name)] = x;
+                b.AcceptOffer(got[0]); b.AcceptOffer(got[1]); b.RejectOffer(got[2]);
+                List<Xfer> sent = a.Snapshot().FindAll(x => x.Dir == 0 && x.Name != names[2]);
+                Until(60, () => sent.TrueForAll(x => x.State == "done") || sent.Exists(x => x.State == "fail"));
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.Equal("done", got[i].State);
+                    Assert.Equal(SelfTest.Sha256File(paths[i]), SelfTest.Sha256File(Path.Combine(dir, names[i])));
+                }
+                Assert.All(sent, x => Assert.Equal("done", x.State));
+                Assert.False(File.Exists(Path.Combine(dir, names[2])));
+            }
+            finally { a.Stop(); b.Stop(); }
+        }
+    }
+
     [Fact]
     public void RetryOfSendWhoseSourceIsGoneFails()
     {
