@@ -331,8 +331,8 @@ namespace FileLinkUI
                 l.Encrypted = true;
                 ns.ReadTimeout = -1;
                 // Register refuses during hangup cooldown or when this link loses the duplicate
-                // tie-break. The link is then closed without the disconnect log line.
-                if (!Register(l)) { CloseLink(l, false); return; }
+                // tie-break. Only its socket is closed, so the peer's live link keeps its transfers.
+                if (!Register(l)) { c.Close(); return; }
                 Log("直连建立（入站）" + rname + " " + Ep(c));
                 StartReader(l);
                 RefreshPeerPath(rid);
@@ -434,9 +434,9 @@ namespace FileLinkUI
                     l.PeerSession = J.Str(h, "s");
                     l.Rtt = (int)(DateTime.Now - hst).TotalMilliseconds;
                     l.Encrypted = true; l.Alive = true; ns.ReadTimeout = -1;
-                    // Register refused, so this returns whatever live link exists now, which is
-                    // null during hangup cooldown.
-                    if (!Register(l)) { CloseLink(l, false); err = "已有链路"; return GetLink(p.Id); }
+                    // Register refused, so only this socket is closed and this returns whatever
+                    // live link exists now, which is null during hangup cooldown.
+                    if (!Register(l)) { c.Close(); err = "已有链路"; return GetLink(p.Id); }
                     Log("直连建立（出站 " + cands[i] + ":" + cports[i] + "）" + p.Name + " · " + l.Rtt + "ms");
                     StartReader(l);
                     RefreshPeerPath(p.Id);
@@ -462,6 +462,7 @@ namespace FileLinkUI
         /// </summary>
         public bool ProbeMapPort()
         {
+            Socket s = null;
             try
             {
                 Uri u = new Uri(server);
@@ -475,7 +476,7 @@ namespace FileLinkUI
                 if (sip == null) return false;
                 // Uri.Port is -1 when no port is known for the scheme, and 80 is used then.
                 int port = u.Port > 0 ? u.Port : 80;
-                var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 // ReuseAddress lets this socket bind ListenPort while the listener already holds
                 // it.
                 s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -513,7 +514,7 @@ namespace FileLinkUI
                 MapPort = hp; MapIp = ip;
                 return true;
             }
-            catch (Exception e) { Log("探测 NAT 映射失败：" + Short(e.Message)); return false; }
+            catch (Exception e) { if (s != null) s.Close(); Log("探测 NAT 映射失败：" + Short(e.Message)); return false; }
         }
 
         /// <summary>
@@ -522,15 +523,17 @@ namespace FileLinkUI
         /// </summary>
         private TcpClient BindLocal6()
         {
+            Socket s = null;
             try
             {
-                var s = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
+                s = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
                 s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 s.Bind(new IPEndPoint(IPAddress.IPv6Any, ListenPort));
                 return new TcpClient { Client = s };
             }
             catch (Exception e)
             {
+                if (s != null) s.Close();
                 Log("IPv6 本地端口 " + ListenPort + " 绑定失败，退化为随机端口：" + Short(e.Message));
                 return new TcpClient(AddressFamily.InterNetworkV6);
             }
@@ -542,15 +545,17 @@ namespace FileLinkUI
         /// </summary>
         private TcpClient BindLocal()
         {
+            Socket s = null;
             try
             {
-                var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 s.Bind(new IPEndPoint(IPAddress.Any, ListenPort));
                 return new TcpClient { Client = s };
             }
             catch (Exception e)
             {
+                if (s != null) s.Close();
                 Log("本地端口 " + ListenPort + " 绑定失败，退化为随机端口：" + Short(e.Message));
                 return new TcpClient();
             }

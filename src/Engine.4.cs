@@ -49,7 +49,7 @@ namespace FileLinkUI
             // 收到的剪贴板文字也落盘到接收目录
             try
             {
-                string p = Path.Combine(dir, "剪贴板-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
+                string p = FinalPath("剪贴板-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 // LocalPath is set before the write, and the empty catch swallows any write or
                 // directory failure, so the task is still listed even when nothing reached disk.
                 x.LocalPath = p;
@@ -168,8 +168,9 @@ namespace FileLinkUI
             catch (Exception e)
             {
                 // Any exception, such as a failed move, leaves the task in "fail" with the
-                // shortened message.
+                // shortened message, and the reply tells the sender it failed.
                 x.State = "fail";
+                ok = false;
                 x.Err = Short(e.Message);
             }
             // CurrentIncoming is cleared on every outcome.
@@ -497,7 +498,7 @@ namespace FileLinkUI
                     if (t.Size > 0) t.Progress = t.Bytes * 100.0 / t.Size;
                 }
             }
-            catch (Exception e) { ok = false; why = Short(e.Message); }
+            catch (Exception e) { ok = false; t.Err = Short(e.Message); }
             finally { try { fs.Close(); } catch { } }
             // Cancelled or rejected sends return without changing state; whoever set the flag owns
             // the outcome.
@@ -577,8 +578,8 @@ namespace FileLinkUI
                         dialLink = GetLink(peerId);
                         if (dialLink != null) { err = null; ClearUrgent(peerId); return dialLink; }
 
-                        // 每轮都要重查节点
-                        peer = FindPeer(peerId);
+                        // 每轮都要重查节点；查不到时保留上次的节点供下面的诊断使用
+                        Peer now = FindPeer(peerId);
                         if (DateTime.Now >= nextAdvert)
                         {
                             MarkUrgent(peerId, HitHintFreshMinutes);
@@ -589,8 +590,9 @@ namespace FileLinkUI
                             nextAdvert = DateTime.Now.AddSeconds(3);
                         }
 
-                        if (peer != null)
+                        if (now != null)
                         {
+                            peer = now;
                             TryUdpPunch(peer, peer.UdpIp, peer.UdpPort);
                         }
                         Thread.Sleep(400);

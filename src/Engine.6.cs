@@ -71,7 +71,7 @@ namespace FileLinkUI {
                 System.Threading.Thread.Sleep(1200);       // 让两边的细节上报都落到服务器
 
                 string name = "打洞样本.bin";
-                string src = System.IO.Path.Combine(dir, name);
+                string src = System.IO.Path.Combine(da, name);
                 // The size is mb MiB plus 777 bytes, e.g. mb = 4 gives 4194304 + 777 = 4195081
                 // bytes, filled from a cryptographic random source in chunks of at most 64 KiB.
                 long n = (long)mb * 1024 * 1024 + 777;

@@ -658,8 +658,9 @@ namespace FileLinkUI
                     k.Encrypted = true;
                     k.Alive = true;
                     st.ReadTimeout = -1;
-                    // If Register refuses the link, it is closed and no reader is started.
-                    if (!Register(k)) { CloseLink(k, false); return; }
+                    // If Register refuses the link, its stream is closed and its session dropped,
+                    // as on the accept side, and no reader is started.
+                    if (!Register(k)) { st.Close(); DropSession(SidBytes(room, MyId, pid)); return; }
                     Log("UDP 直连建立（出站）" + pname + " · " + k.Rtt + "ms");
                     StartReader(k);
                     RefreshPeerPath(pid);

@@ -271,12 +271,13 @@ namespace FileLinkUI
                 // value is written back into the box so WriteCfg, which reads the boxes, stores
                 // it.
                 if (dd.Length == 0) { dd = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "互传"); cfgDir.Text=dd; }
+                // Shown first, so a write failure or an engine error notice replaces it.
+                Toast("已保存，正在连接信令服务器");
                 WriteCfg();
                 // The card is hidden before connecting, so the status text and any engine error
                 // notice appear over the main view.
                 HideConfig();
                 ApplyConfig(s, rm, nm, dd);
-                Toast("已保存，正在连接信令服务器");
             }
             catch (Exception ex) { Toast("保存失败："+ex.Message); }
         }
@@ -503,6 +504,8 @@ namespace FileLinkUI
         private void Toast(string text)
         {
             toastText.Text = text;
+            // A finished fade keeps holding opacity at 0, so it is removed before showing again.
+            toastBorder.BeginAnimation(UIElement.OpacityProperty, null);
             toastBorder.Opacity = 1;
             // Stopping and restarting the timer resets the countdown, so each new message gets the
             // full 1.9 seconds before fading.

@@ -182,7 +182,7 @@ namespace FileLinkUI
                 string r = ProbeRaw(0, "/probe", out err);
                 int ms = (int)(DateTime.Now - t0).TotalMilliseconds;
                 if (r == null) W("  第" + (i + 1) + "次：失败 " + err + " (" + ms + "ms)");
-                else { W("  第" + (i + 1) + "次：OK " + r + " (" + ms + "ms)"); ok++; bestMs = ms; }
+                else { W("  第" + (i + 1) + "次：OK " + r + " (" + ms + "ms)"); ok++; if (ok == 1 || ms < bestMs) bestMs = ms; }
             }
             fServer = ok == 0 ? "全失败" : ok + "/3 通，" + bestMs + "ms";
             W("");
@@ -204,6 +204,8 @@ namespace FileLinkUI
                         IPAddress a = p.UnicastAddresses[i].Address;
                         if (a.AddressFamily != AddressFamily.InterNetworkV6) continue;
                         if (a.IsIPv6LinkLocal || a.IsIPv6SiteLocal || IPAddress.IsLoopback(a)) continue;
+                        // Unique local addresses (fc00::/7) are private too.
+                        if ((a.GetAddressBytes()[0] & 0xFE) == 0xFC) continue;
                         if (a.Equals(IPAddress.IPv6Any) || a.Equals(IPAddress.IPv6None)) continue;
                         v6 = a.ToString(); break;
                     }

@@ -325,8 +325,10 @@ namespace FileLinkUI
         }
         public void Finish()
         {
-            // Sends FIN three times, 10 ms apart, then closes without waiting for in-flight
-            // packets to be acknowledged.
+            // Waits, as Write does on a full window, until every DATA packet is acknowledged, so
+            // the timer resends lost ones and no data trails the FIN. Then sends FIN three times,
+            // 10 ms apart, and closes.
+            lock (sendLock) { int waited = 0; while (inflight.Count > 0 && !closed && waited < 20000) { System.Threading.Monitor.Wait(sendLock, 500); waited += 500; } }
             if (Remote != null) { byte[] f = new byte[15]; f[0] = 0xA1; f[1] = 0x5B; f[2] = 3; Buffer.BlockCopy(sid, 0, f, 3, 8); for (int i = 0; i < 3; i++) { udp.SendRaw(f, Remote); System.Threading.Thread.Sleep(10); } }
             Close();
         }

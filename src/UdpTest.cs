@@ -22,7 +22,7 @@ namespace FileLinkUI
             System.Action<string> W = delegate(string s) { log.AppendLine(s); Console.WriteLine(s); };
             W("==== 端口预测打洞自测 ====");
             UdpPunch a = new UdpPunch(), b = new UdpPunch();
-            if (!a.Start() || !b.Start()) { W("[FAIL] UDP 启动失败"); return 2; }
+            if (!a.Start() || !b.Start()) { W("[FAIL] UDP 启动失败"); a.Stop(); b.Stop(); return 2; }
             W("A 真实端口 : " + a.LocalPort);
             W("B 真实端口 : " + b.LocalPort);
             // 模拟「藏在防火墙后面」：对端给出的上报端口故意偏移 40，真实端口必然不是它
@@ -54,7 +54,7 @@ namespace FileLinkUI
             W("==== UDP 可靠传输自测 ====");
             W("数据量 : " + mb + " MB    模拟丢包 : " + dropPct + "%");
             UdpPunch pa = new UdpPunch(), pb = new UdpPunch();
-            if (!pa.Start() || !pb.Start()) { W("[FAIL] UDP 套接字启动失败"); return 2; }
+            if (!pa.Start() || !pb.Start()) { W("[FAIL] UDP 套接字启动失败"); pa.Stop(); pb.Stop(); return 2; }
             // Drops apply on both sockets, so ACKs are lost as well as DATA.
             pa.DropPercent = dropPct; pb.DropPercent = dropPct;
             // Both streams need the same session id, or each would reject the other's packets.

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using FileLinkUI;
 using Xunit;
 
@@ -159,6 +161,92 @@ public class EngineRuleTests
                 }
                 Assert.All(sent, x => Assert.Equal("done", x.State));
                 Assert.False(File.Exists(Path.Combine(dir, names[2])));
+            }
+            finally { a.Stop(); b.Stop(); }
+        }
+    }
+
+    // Links the engines, sends path from s to r, accepts it on r and waits for the sender's outcome.
+    static Xfer[] SendOne(Engine s, Engine r, List<Xfer> offers, string path)
+    {
+        Assert.True(Until(20, () => s.FindPeer(r.MyId) != null && r.FindPeer(s.MyId) != null));
+        s.Engage(r.MyId); r.Engage(s.MyId);
+        Assert.True(Until(30, () => s.LinkReady(r.MyId) && r.LinkReady(s.MyId)));
+        s.SendFiles(r.MyId, new[] { path });
+        Assert.True(Until(30, () => offers.Count > 1 && r.Snapshot().Exists(x => x.Dir == 1)));
+        Xfer sent = s.Snapshot().Find(x => x.Dir == 0), got = r.Snapshot().Find(x => x.Dir == 1);
+        r.AcceptOffer(got);
+        Until(30, () => sent.State == "done" || sent.State == "fail");
+        return new[] { sent, got };
+    }
+
+    // Opens a second TCP connection to port and greets it with the hello that e sends.
+    static void DialAs(Engine e, int port)
+    {
+        const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        string hello = (string)typeof(Engine).GetMethod("HelloJson", F).Invoke(e, null);
+        var frame = (byte[])typeof(Engine).GetMethod("BuildFrame", F).Invoke(null, new object[] { (byte)1, Encoding.UTF8.GetBytes(hello), null, null });
+        using (var c = new TcpClient("127.0.0.1", port))
+        {
+            NetworkStream ns = c.GetStream();
+            ns.Write(frame, 0, frame.Length);
+            ns.ReadTimeout = 5000;
+            // Reads the hello reply until the refused link is closed.
+            var buf = new byte[4096];
+            while (ns.Read(buf, 0, buf.Length) > 0) { }
+        }
+    }
+
+    [Fact]
+    public void LosingDuplicateLinkLeavesTheLiveTransferRunning()
+    {
+        string dir = Path.GetDirectoryName(Loopback.TempLog("x")), path = Path.Combine(dir, "big.bin");
+        var data = new byte[4000000];
+        new System.Random(7).NextBytes(data);
+        File.WriteAllBytes(path, data);
+        var offers = new List<Xfer>();
+        using (var srv = new SignalServer(Loopback.FreePort()))
+        {
+            Engine a = Started(srv, dir, null, offers), b = Started(srv, Path.GetDirectoryName(Loopback.TempLog("x")), null, offers);
+            // The smaller id refuses a further inbound link from the larger one, so it receives.
+            Engine r = string.CompareOrdinal(a.MyId, b.MyId) < 0 ? a : b, s = r == a ? b : a;
+            string during = null;
+            // Watches the task for a moment after the refused duplicate is closed.
+            r.PauseHook = t =>
+            {
+                if (during != null) return;
+                DialAs(s, r.ListenPort);
+                for (int i = 0; i < 300 && t.State == "run"; i++) System.Threading.Thread.Sleep(1);
+                during = t.State;
+            };
+            try
+            {
+                Xfer[] x = SendOne(s, r, offers, path);
+                Assert.Equal("run", during);
+                Assert.Equal("done", x[0].State);
+                Assert.Equal(SelfTest.Sha256File(path), SelfTest.Sha256File(x[1].LocalPath));
+            }
+            finally { a.Stop(); b.Stop(); }
+        }
+    }
+
+    [Fact]
+    public void FileThatCannotBePlacedFailsOnBothSides()
+    {
+        string src = Path.GetDirectoryName(Loopback.TempLog("x")), dir = Path.GetDirectoryName(Loopback.TempLog("x"));
+        string path = Path.Combine(src, "clash.txt");
+        File.WriteAllText(path, "clash");
+        // A folder of that name stands where the received file would go.
+        Directory.CreateDirectory(Path.Combine(dir, "clash.txt"));
+        var offers = new List<Xfer>();
+        using (var srv = new SignalServer(Loopback.FreePort()))
+        {
+            Engine a = Started(srv, src, null, null), b = Started(srv, dir, null, offers);
+            try
+            {
+                Xfer[] x = SendOne(a, b, offers, path);
+                Assert.Equal("fail", x[1].State);
+                Assert.Equal("fail", x[0].State);
             }
             finally { a.Stop(); b.Stop(); }
         }
