@@ -142,9 +142,7 @@ public class EngineRuleTests
             Engine a = Started(srv, src, null, null), b = Started(srv, dir, null, offers);
             try
             {
-                Assert.True(Until(20, () => a.FindPeer(b.MyId) != null && b.FindPeer(a.MyId) != null));
-                a.Engage(b.MyId); b.Engage(a.MyId);
-                Assert.True(Until(30, () => a.LinkReady(b.MyId) && b.LinkReady(a.MyId)));
+                LinkUp(a, b);
                 a.SendFiles(b.MyId, paths);
                 // Each file is offered once through signalling; a fourth offer is the first file's
                 // link copy, after which the card accepts all at once.
@@ -166,12 +164,18 @@ public class EngineRuleTests
         }
     }
 
+    // Waits until the engines see each other, then engages both and waits for the link.
+    static void LinkUp(Engine a, Engine b)
+    {
+        Assert.True(Until(20, () => a.FindPeer(b.MyId) != null && b.FindPeer(a.MyId) != null));
+        a.Engage(b.MyId); b.Engage(a.MyId);
+        Assert.True(Until(30, () => a.LinkReady(b.MyId) && b.LinkReady(a.MyId)));
+    }
+
     // Links the engines, sends path from s to r, accepts it on r and waits for the sender's outcome.
     static Xfer[] SendOne(Engine s, Engine r, List<Xfer> offers, string path)
     {
-        Assert.True(Until(20, () => s.FindPeer(r.MyId) != null && r.FindPeer(s.MyId) != null));
-        s.Engage(r.MyId); r.Engage(s.MyId);
-        Assert.True(Until(30, () => s.LinkReady(r.MyId) && r.LinkReady(s.MyId)));
+        LinkUp(s, r);
         s.SendFiles(r.MyId, new[] { path });
         Assert.True(Until(30, () => offers.Count > 1 && r.Snapshot().Exists(x => x.Dir == 1)));
         Xfer sent = s.Snapshot().Find(x => x.Dir == 0), got = r.Snapshot().Find(x => x.Dir == 1);
