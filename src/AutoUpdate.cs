@@ -125,7 +125,7 @@ namespace FileLinkUI
             try
             {
                 string json = Get(VersionUrl, 8000).TrimStart('\uFEFF').Trim();
-                object root = J.Parse(json);
+                object root = Json.Parse(json);
                 var d = root as Dictionary<string, object>;
                 if (d == null) { Log("version.json 解析失败"); return null; }
                 Info info = new Info();

@@ -33,7 +33,7 @@ namespace FileLinkUI
             DropPeerRuntime(from, false);
             Log("对方已断开直连：" + fromName);
             Toast("对方已断开直连：" + fromName);
-            if (fo != null) fo();
+            if (remoteHangupHandlers != null) remoteHangupHandlers();
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace FileLinkUI
             // without sending the code.
             Dictionary<string, object> h = new Dictionary<string, object>();
             h["id"] = MyId; h["name"] = name; h["r"] = RoomTag(); h["s"] = Session;
-            return J.Serialize(h);
+            return Json.Serialize(h);
         }
 
         private static string NewSession()
@@ -249,7 +249,7 @@ namespace FileLinkUI
             catch (Exception ex) { if (running && l.Alive) Log("发送帧失败（type=" + type + "）：" + ex.GetType().Name + " " + Short(ex.Message)); CloseLink(l, true); return false; }
         }
 
-        private bool SendJson(Link l, byte type, Dictionary<string, object> obj) { return SendFrame(l, type, Encoding.UTF8.GetBytes(J.Serialize(obj))); }
+        private bool SendJson(Link l, byte type, Dictionary<string, object> obj) { return SendFrame(l, type, Encoding.UTF8.GetBytes(Json.Serialize(obj))); }
 
         /// <summary>
         /// A background thread does not keep the process alive on exit.
@@ -279,26 +279,26 @@ namespace FileLinkUI
 
 		private void Dispatch(Link l, Frame f)
 		{
-			// Every frame, including type 1 which carries nothing else, refreshes LastRx.
+			// Every frame, including Hello which carries nothing else, refreshes LastRx.
 			l.LastRx = DateTime.Now;
-			if (f.Type == 1) return;
-			if (f.Type == 7) { CloseLink(l, true); return; }
-            // A type 11 frame is answered with an empty type 12; an incoming type 12 needs nothing
+			if (f.Type == FrameType.Hello) return;
+			if (f.Type == FrameType.Bye) { CloseLink(l, true); return; }
+            // A Ping frame is answered with an empty Pong; an incoming Pong needs nothing
             // further.
-            if (f.Type == 11) { byte[] pg = new byte[0]; SendFrame(l, 12, pg); return; }
-            if (f.Type == 12) { return; }
-            if (f.Type == 2) { Dictionary<string, object> m = J.Dict(J.Parse(Encoding.UTF8.GetString(f.Body))); OnMeta(l, m); return; }
+            if (f.Type == FrameType.Ping) { SendFrame(l, FrameType.Pong, new byte[0]); return; }
+            if (f.Type == FrameType.Pong) { return; }
+            if (f.Type == FrameType.Meta) { Dictionary<string, object> m = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body))); OnMeta(l, m); return; }
 			// Sender side: the receiver's start frame sets where sending begins, unless the task
 			// was already rejected or cancelled.
-			if (f.Type == 3) { Dictionary<string, object> st = J.Dict(J.Parse(Encoding.UTF8.GetString(f.Body))); string fid = J.Str(st, "fid"); long off = J.Long(st, "offset"); Xfer t = FindSender(fid); if (t != null && !t.Rejected && !t.Cancelled) t.StartOffset = off; return; }
-			if (f.Type == 4) { OnData(l, f.Body); return; }
-			if (f.Type == 5) { Dictionary<string, object> e = J.Dict(J.Parse(Encoding.UTF8.GetString(f.Body))); OnEnd(l, e); return; }
-			if (f.Type == 6) { Dictionary<string, object> r = J.Dict(J.Parse(Encoding.UTF8.GetString(f.Body))); OnResult(l, r); return; }
-			if (f.Type == 8) { OnText(l, Encoding.UTF8.GetString(f.Body)); return; }
-			if (f.Type == 9)
+			if (f.Type == FrameType.Start) { Dictionary<string, object> st = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body))); string fid = Json.Str(st, "fid"); long off = Json.Long(st, "offset"); Xfer t = FindSender(fid); if (t != null && !t.Rejected && !t.Cancelled) t.StartOffset = off; return; }
+			if (f.Type == FrameType.Data) { OnData(l, f.Body); return; }
+			if (f.Type == FrameType.End) { Dictionary<string, object> e = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body))); OnEnd(l, e); return; }
+			if (f.Type == FrameType.Result) { Dictionary<string, object> r = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body))); OnResult(l, r); return; }
+			if (f.Type == FrameType.Text) { OnText(l, Encoding.UTF8.GetString(f.Body)); return; }
+			if (f.Type == FrameType.Pause)
 			{
-				Dictionary<string, object> p = J.Dict(J.Parse(Encoding.UTF8.GetString(f.Body)));
-				string fid = J.Str(p, "fid"); bool pa = J.Long(p, "pause") > 0;
+				Dictionary<string, object> p = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body)));
+				string fid = Json.Str(p, "fid"); bool pa = Json.Long(p, "pause") > 0;
 				Xfer t = FindByFid(fid);
 				// A pause or resume from the peer clears the local pause; on resume of a receive
 				// task, buffered chunks are copied out under the lock and written outside it in
@@ -306,19 +306,19 @@ namespace FileLinkUI
 				if (t != null) { t.PeerPaused = pa; t.Paused = false; t.State = pa ? "pause" : "run"; if (!pa && t.Dir == 1) { List<byte[]> bufw; lock (t.PauseBuf) { bufw = new List<byte[]>(t.PauseBuf); t.PauseBuf.Clear(); } for (int k = 0; k < bufw.Count; k++) WriteIncoming(t, bufw[k]); } Log((pa ? "对方暂停：" : "对方继续：") + t.Name); TasksDirty(); }
 				return;
             }
-            if (f.Type == 10) { Dictionary<string, object> cc = J.Dict(J.Parse(Encoding.UTF8.GetString(f.Body))); ApplyRemoteCancel(FindByFid(J.Str(cc, "fid"))); return; }
-            // Type 13 asks a sender to resume; an unknown fid or a non-sending task is answered
-            // with a type 10 frame carrying the fid.
-            if (f.Type == 13)
+            if (f.Type == FrameType.Cancel) { Dictionary<string, object> cc = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body))); ApplyRemoteCancel(FindByFid(Json.Str(cc, "fid"))); return; }
+            // Resume asks a sender to resume; an unknown fid or a non-sending task is answered
+            // with a Cancel frame carrying the fid.
+            if (f.Type == FrameType.Resume)
             {
-                Dictionary<string, object> q = J.Dict(J.Parse(Encoding.UTF8.GetString(f.Body)));
-                string fid = J.Str(q, "fid");
+                Dictionary<string, object> q = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body)));
+                string fid = Json.Str(q, "fid");
                 Xfer t = FindByFid(fid);
                 if (t == null || t.Dir != 0)
                 {
                     Dictionary<string, object> miss = new Dictionary<string, object>();
                     miss["fid"] = fid;
-                    SendJson(l, 10, miss);
+                    SendJson(l, FrameType.Cancel, miss);
                     return;
                 }
                 Log("对方请求续传：" + t.Name);
@@ -333,7 +333,7 @@ namespace FileLinkUI
                 if (t.Queued) return;
                 t.State = "wait";
                 t.Err = null;
-                // StartOffset stays -1 until the receiver's next type 3 frame sets it.
+                // StartOffset stays -1 until the receiver's next Start frame sets it.
                 t.StartOffset = -1;
                 t.Cancelled = false;
                 t.Rejected = false;
@@ -355,7 +355,7 @@ namespace FileLinkUI
 
         private void OnMeta(Link l, Dictionary<string, object> m)
         {
-            string fid = J.Str(m, "fid"); string name = J.Str(m, "name"); long size = J.Long(m, "size");
+            string fid = Json.Str(m, "fid"); string name = Json.Str(m, "name"); long size = Json.Long(m, "size");
             // An empty fid or negative size ignores the offer.
             if (fid.Length == 0 || size < 0) return;
             Xfer t = null;
@@ -382,7 +382,7 @@ namespace FileLinkUI
                 {
                     Dictionary<string, object> r = new Dictionary<string, object>();
                     r["fid"] = fid; r["ok"] = 1; r["sha256"] = "";
-                    SendJson(l, 6, r);
+                    SendJson(l, FrameType.Result, r);
                     Log("对方重发已完成文件，直接回执：" + t.Name);
                     return;
                 }
@@ -413,7 +413,7 @@ namespace FileLinkUI
                     TasksDirty();
                     Log("续传需重新确认（断点 " + disk / 1048576 + "MB）：" + t.Name);
                     if (autoAccept) AcceptOffer(t);
-                    else { Action<Xfer> fr0 = fr; if (fr0 != null) fr0(t); else AcceptOffer(t); }
+                    else { Action<Xfer> onOffer = offerHandlers; if (onOffer != null) onOffer(t); else AcceptOffer(t); }
                     return;
                 }
                 // An accepted, unfailed task is re-pointed at this new link.
@@ -450,7 +450,7 @@ namespace FileLinkUI
             TasksDirty();
             if (resumeOff > 0) Log("发现断点 " + resumeOff / 1048576 + "MB · " + safe);
             if (autoAccept) AcceptOffer(t);
-            else { Action<Xfer> fr0 = fr; if (fr0 != null) fr0(t); else AcceptOffer(t); }
+            else { Action<Xfer> onOffer = offerHandlers; if (onOffer != null) onOffer(t); else AcceptOffer(t); }
         }
 
         public void AcceptOffer(Xfer t)
@@ -584,8 +584,8 @@ namespace FileLinkUI
             catch (Exception ex) { t.State = "fail"; t.Err = "无法写入：" + Short(ex.Message); TasksDirty(); Toast("无法写入接收目录：" + Short(ex.Message)); return; }
             Dictionary<string, object> st = new Dictionary<string, object>();
             st["fid"] = t.Fid; st["offset"] = t.Bytes;
-            // The sender reads this offset in the type 3 branch of Dispatch and starts from there.
-            SendJson(l, 3, st);
+            // The sender reads this offset in the Start branch of Dispatch and starts from there.
+            SendJson(l, FrameType.Start, st);
             t.StartSent = true;
             t.State = "run";
             t.Restored = false;
@@ -629,10 +629,10 @@ namespace FileLinkUI
             no["fid"] = t.Fid;
             no["ok"] = false;
             no["reason"] = "对方拒绝接收";
-            // The rejection goes out both through signalling and, when a link exists, as a type 10
+            // The rejection goes out both through signalling and, when a link exists, as a Cancel
             // frame.
             PostSignal(t.PeerId, "offerno", no);
-            if (l != null) SendJson(l, 10, FidDict(t.Fid));
+            if (l != null) SendJson(l, FrameType.Cancel, FidDict(t.Fid));
             Log("已拒绝：" + t.Name);
             TasksDirty();
         }

@@ -2,7 +2,7 @@
  * Sets up this client's UDP channels and measures its NAT mapping by STUN, sends its addresses to
  * room peers through the signalling server, and builds TCP links in both directions. Inbound
  * connections pass from AcceptLoop to HandleAccepted and outbound ones go through Dial. Both
- * exchange a type-1 hello frame, check the room tag, derive per-peer keys and hand the link to
+ * exchange a Hello frame, check the room tag, derive per-peer keys and hand the link to
  * Register, which keeps one live link per peer in the shared links table. Register then queues
  * OnLinkReady to start a pending accepted download. CloseLink tears a link down, moves that peer's
  * unfinished transfers to "resume" and drops the pool once no link is alive.
@@ -174,7 +174,7 @@ namespace FileLinkUI
             env["to"] = to;
             env["type"] = type;
             env["data"] = data == null ? (object)new Dictionary<string, object>() : data;
-            string body = J.Serialize(env);
+            string body = Json.Serialize(env);
             var th = new Thread(() =>
             {
                 string resp = PostJson("/signal", body);
@@ -313,18 +313,18 @@ namespace FileLinkUI
                 NetworkStream ns = c.GetStream();
                 ns.ReadTimeout = 8000;
                 Frame f = ReadFrame(ns, false, null, null);
-                // A first frame that is missing or not type 1 closes the socket without a log
+                // A first frame that is missing or not Hello closes the socket without a log
                 // line.
                 if (f == null || f.Type != 1) { c.Close(); return; }
-                var h = J.Dict(J.Parse(Encoding.UTF8.GetString(f.Body)));
-                string rid = J.Str(h, "id"), rname = J.Str(h, "name"), rroom = J.Str(h, "r");
+                var h = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body)));
+                string rid = Json.Str(h, "id"), rname = Json.Str(h, "name"), rroom = Json.Str(h, "r");
                 if (rid.Length == 0 || rroom != RoomTag()) { Log("拒绝入站连接：房间口令不一致"); c.Close(); return; }
                 l = new Link();
-                l.Outbound = false; l.PeerId = rid; l.PeerName = rname; l.PeerSession = J.Str(h, "s");
+                l.Outbound = false; l.PeerId = rid; l.PeerName = rname; l.PeerSession = Json.Str(h, "s");
                 l.Tcp = c; l.Stream = ns;
                 DeriveKeys(room, MyId, rid, out l.EncKey, out l.MacKey);
                 l.Alive = true;
-                byte[] hello = BuildFrame(1, Encoding.UTF8.GetBytes(HelloJson()), null, null);
+                byte[] hello = BuildFrame(FrameType.Hello, Encoding.UTF8.GetBytes(HelloJson()), null, null);
                 ns.Write(hello, 0, hello.Length); ns.Flush();
                 // The hello reply is built with null keys, and Encrypted is raised only after it
                 // is written.
@@ -421,17 +421,17 @@ namespace FileLinkUI
                     // Rtt is the time from writing our hello to reading the peer's hello.
                     DateTime hst = DateTime.Now;
                     byte[] hp = Encoding.UTF8.GetBytes(HelloJson());
-                    byte[] hello = BuildFrame(1, hp, null, null);
+                    byte[] hello = BuildFrame(FrameType.Hello, hp, null, null);
                     ns.Write(hello, 0, hello.Length);
                     // The outbound side writes first and then waits, which mirrors HandleAccepted
                     // reading first.
                     Frame f = ReadFrame(ns, false, null, null);
                     if (f == null || f.Type != 1) throw new Exception("对端未握手");
-                    var h = J.Dict(J.Parse(Encoding.UTF8.GetString(f.Body)));
+                    var h = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body)));
                     // A room tag mismatch is thrown so the catch below closes this candidate and
                     // the loop moves on to the next.
-                    if (J.Str(h, "r") != RoomTag()) throw new Exception("房间口令不一致");
-                    l.PeerSession = J.Str(h, "s");
+                    if (Json.Str(h, "r") != RoomTag()) throw new Exception("房间口令不一致");
+                    l.PeerSession = Json.Str(h, "s");
                     l.Rtt = (int)(DateTime.Now - hst).TotalMilliseconds;
                     l.Encrypted = true; l.Alive = true; ns.ReadTimeout = -1;
                     // Register refused, so only this socket is closed and this returns whatever
@@ -504,10 +504,10 @@ namespace FileLinkUI
                 string respBody = sep >= 0 ? txt.Substring(sep + 4) : txt;
                 int jb = respBody.IndexOf('{'), je = respBody.LastIndexOf('}');
                 if (jb >= 0 && je > jb) respBody = respBody.Substring(jb, je - jb + 1);
-                var d = J.Dict(J.Parse(respBody));
+                var d = Json.Dict(Json.Parse(respBody));
                 // Needs both fields: a port of 0 or an empty ip counts as a failure.
-                int hp = d == null ? 0 : (int)J.Long(d, "httpPort");
-                string ip = d == null ? "" : J.Str(d, "ip");
+                int hp = d == null ? 0 : (int)Json.Long(d, "httpPort");
+                string ip = d == null ? "" : Json.Str(d, "ip");
                 if (hp <= 0 || ip.Length == 0) { Log("探测 NAT 映射：服务器响应无法解析（" + Short(respBody) + "）"); return false; }
                 // Logs only when the mapping changed, but stores it every time.
                 if (MapPort != hp || MapIp != ip) Log("NAT 映射 " + ip + ":" + hp + " ↔ 本机 :" + ListenPort);

@@ -24,7 +24,7 @@ namespace FileLinkUI
         public string PeerId = "";
         public volatile bool Running, PeerReady;
         public DateTime LastTcp = DateTime.MinValue, WantUntil = DateTime.MinValue, Until = DateTime.MinValue;
-        public long GotP;                                        // 收到对方打洞包的次数
+        public long PunchesSeen;                                 // 收到对方打洞包的次数
     }
 
     internal partial class Engine
@@ -70,14 +70,14 @@ namespace FileLinkUI
 
         public event Action<string> LogEvt, ToastEvt;
         public event Action PeersChanged, TasksChanged;
-        private Action fo;
-        private Action<Xfer> fr;
-        private Action<string, bool> ft;
+        private Action remoteHangupHandlers;
+        private Action<Xfer> offerHandlers;
+        private Action<string, bool> remoteEngHandlers;
         // 收到对方的发送请求；无人订阅时直接接受
         public event Action<Xfer> OfferEvt
         {
-            add { lock (taskLock) fr += value; }
-            remove { lock (taskLock) fr -= value; }
+            add { lock (taskLock) offerHandlers += value; }
+            remove { lock (taskLock) offerHandlers -= value; }
         }
 
         public Engine(List<Peer> peers, List<Xfer> tasks) { Peers = peers; Tasks = tasks; }
@@ -188,7 +188,7 @@ namespace FileLinkUI
             lock (punchLock) punches.Clear();
             SaveTasks();
             // 告诉服务器本机离开，对端随即看到离线
-            if (wasOnline) PostJson("/leave", J.Serialize(JoinDict()));
+            if (wasOnline) PostJson("/leave", Json.Serialize(JoinDict()));
             lock (peerLock) foreach (Peer p in Peers) p.Online = false;
             PeersDirty();
             Log("已停止");
@@ -207,10 +207,10 @@ namespace FileLinkUI
         {
             while (running && gen == generation)
             {
-                var resp = J.Dict(J.Parse(PostJson("/poll", J.Serialize(JoinDict()))));
+                var resp = Json.Dict(Json.Parse(PostJson("/poll", Json.Serialize(JoinDict()))));
                 if (!running || gen != generation) break;
-                string err = resp == null ? "服务器响应无法解析" : J.Str(resp, "error");
-                if (resp != null && J.Str(resp, "kicked").Length > 0)
+                string err = resp == null ? "服务器响应无法解析" : Json.Str(resp, "error");
+                if (resp != null && Json.Str(resp, "kicked").Length > 0)
                 {
                     // 同一设备 ID 在别处上线，服务器把本机挤了下来；下次轮询重新上线
                     LastError = "同一设备 ID 在另一处上线，本机被挤下线";
@@ -232,11 +232,11 @@ namespace FileLinkUI
                     if (msgs != null)
                         foreach (object o in msgs)
                         {
-                            var m = J.Dict(o);
+                            var m = Json.Dict(o);
                             if (m == null) continue;
-                            string from = J.Str(m, "from");
+                            string from = Json.Str(m, "from");
                             Peer p = FindPeer(from);
-                            try { OnSignal(from, p != null ? p.Name : from, J.Str(m, "type"), J.Dict(m["data"]) ?? new Dictionary<string, object>()); }
+                            try { OnSignal(from, p != null ? p.Name : from, Json.Str(m, "type"), Json.Dict(m["data"]) ?? new Dictionary<string, object>()); }
                             catch (Exception e) { Log("处理信令异常：" + Short(e.Message)); }
                         }
                 }
@@ -254,17 +254,17 @@ namespace FileLinkUI
             {
                 foreach (object o in list)
                 {
-                    var d = J.Dict(o);
-                    string id = d == null ? "" : J.Str(d, "id");
+                    var d = Json.Dict(o);
+                    string id = d == null ? "" : Json.Str(d, "id");
                     if (id.Length == 0 || id == MyId) continue;
                     seen.Add(id);
                     Peer p = Peers.Find(x => x.Id == id);
                     if (p == null) { p = new Peer { Id = id }; Peers.Add(p); changed = true; }
                     if (!p.Online) fresh.Add(id);
-                    string nm = J.Str(d, "name");
+                    string nm = Json.Str(d, "name");
                     if (!p.Online || p.Name != nm) changed = true;
-                    p.Online = true; p.Name = nm; p.Lan = J.Str(d, "lan"); p.Port = (int)J.Long(d, "port");
-                    p.Fp = J.Str(d, "fp"); p.Session = J.Str(d, "s");
+                    p.Online = true; p.Name = nm; p.Lan = Json.Str(d, "lan"); p.Port = (int)Json.Long(d, "port");
+                    p.Fp = Json.Str(d, "fp"); p.Session = Json.Str(d, "s");
                 }
                 foreach (Peer p in Peers)
                     if (p.Online && !seen.Contains(p.Id)) { p.Online = false; changed = true; }
@@ -352,7 +352,7 @@ namespace FileLinkUI
             if (st == null) return;
             st.Until = DateTime.Now.AddSeconds(20);
             if (!hard) return;
-            Interlocked.Exchange(ref st.GotP, 0);
+            Interlocked.Exchange(ref st.PunchesSeen, 0);
             st.PeerReady = false;
             st.LastTcp = DateTime.MinValue;
         }
@@ -408,7 +408,7 @@ namespace FileLinkUI
                 if (sid != null ? SidKey(SidOf(p.Id)) == SidKey(sid) : p.UdpIp == src.Address.ToString()) { hitPeer = p; break; }
             }
             if (hitPeer == null || HangupBlocked(hitPeer.Id)) return;
-            Interlocked.Increment(ref PunchOf(hitPeer.Id, true).GotP);
+            Interlocked.Increment(ref PunchOf(hitPeer.Id, true).PunchesSeen);
             SaveHitPort(src.Address.ToString(), src.Port);
             OpenUdpLink(hitPeer, src, via);
         }

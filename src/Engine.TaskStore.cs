@@ -184,7 +184,7 @@ namespace FileLinkUI {
                 if (!System.IO.File.Exists(StorePath)) return;
                 // The whole load is in one try. Any parse or field error clears loaded, so a
                 // partly read file restores nothing.
-                Dictionary<string, object> root = J.Dict(J.Parse(System.IO.File.ReadAllText(StorePath, System.Text.Encoding.UTF8)));
+                Dictionary<string, object> root = Json.Dict(Json.Parse(System.IO.File.ReadAllText(StorePath, System.Text.Encoding.UTF8)));
                 if (root == null) return;
                 object arr;
                 if (!root.TryGetValue("tasks", out arr)) return;
@@ -193,25 +193,25 @@ namespace FileLinkUI {
                 // Reading stops once MaxSaved records are kept. Rows without fid or name are
                 // skipped and do not count toward that limit.
                 for (int i = 0; i < list.Count && loaded.Count < MaxSaved; i++) {
-                    Dictionary<string, object> d = J.Dict(list[i]);
+                    Dictionary<string, object> d = Json.Dict(list[i]);
                     if (d == null) continue;
-                    string fid = J.Str(d, "fid"), name = J.Str(d, "name");
+                    string fid = Json.Str(d, "fid"), name = Json.Str(d, "name");
                     if (fid.Length == 0 || name.Length == 0) continue;
                     Xfer t = new Xfer();
-                    t.Fid = fid; t.Name = name; t.Ext = J.Str(d, "ext");
-                    t.Size = J.Long(d, "size"); t.Peer = J.Str(d, "peer"); t.PeerId = J.Str(d, "peerId");
-                    t.Dir = (int)J.Long(d, "dir");
-                    t.Bytes = J.Long(d, "bytes");
-                    t.Time = J.Str(d, "time");
-                    long ts = J.Long(d, "ts");
+                    t.Fid = fid; t.Name = name; t.Ext = Json.Str(d, "ext");
+                    t.Size = Json.Long(d, "size"); t.Peer = Json.Str(d, "peer"); t.PeerId = Json.Str(d, "peerId");
+                    t.Dir = (int)Json.Long(d, "dir");
+                    t.Bytes = Json.Long(d, "bytes");
+                    t.Time = Json.Str(d, "time");
+                    long ts = Json.Long(d, "ts");
                     // A positive ts, read as DateTime ticks, replaces the stored time text with
                     // the MM-dd HH:mm form. Ticks out of range leave the text as it was.
                     if (ts > 0) { try { t.Time = new DateTime(ts).ToString("MM-dd HH:mm"); } catch (System.Exception) { } }
                     t.Restored = true;
-                    t.Accepted = J.Long(d, "accepted") > 0;
-                    string stV = J.Str(d, "state");
+                    t.Accepted = Json.Long(d, "accepted") > 0;
+                    string stV = Json.Str(d, "state");
                     if (stV == "done") { t.State = "done"; t.Progress = 100; if (t.Bytes <= 0) t.Bytes = t.Size; }
-                    else if (stV == "fail") { t.State = "fail"; t.Err = J.Str(d, "err"); if (t.Err.Length == 0) t.Err = "上次传输失败"; }
+                    else if (stV == "fail") { t.State = "fail"; t.Err = Json.Str(d, "err"); if (t.Err.Length == 0) t.Err = "上次传输失败"; }
                     else {
                         // Anything not done or fail comes back as resume. Progress is Bytes /
                         // Size, e.g. 512 of 1024 gives 50, capped at 100; a size of 0 leaves
@@ -271,7 +271,7 @@ namespace FileLinkUI {
         }
 
         private string ResolvePath(Dictionary<string, object> d, Xfer t, bool done) {
-            string saved = J.Str(d, "path");
+            string saved = Json.Str(d, "path");
             // For received records, a done file prefers the saved path, then the name inside dir,
             // then whichever of the two was recorded. An unfinished one prefers an existing
             // .p2p-part file, then the saved path, and otherwise returns the .p2p-part name.
@@ -333,7 +333,7 @@ namespace FileLinkUI {
                 // The JSON goes to a .tmp file first and then replaces the store, so a failed
                 // write leaves the old store whole. If Replace throws, the file is copied over
                 // instead and the temp file is removed.
-                System.IO.File.WriteAllText(tmp, J.Serialize(root), new System.Text.UTF8Encoding(false));
+                System.IO.File.WriteAllText(tmp, Json.Serialize(root), new System.Text.UTF8Encoding(false));
                 if (System.IO.File.Exists(path)) {
                     try { System.IO.File.Replace(tmp, path, null); }
                     catch (System.Exception) { System.IO.File.Copy(tmp, path, true); try { System.IO.File.Delete(tmp); } catch (System.Exception) { } }

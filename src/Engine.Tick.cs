@@ -64,9 +64,9 @@ namespace FileLinkUI
                         }
                         else if (idle > 8)
                         {
-                            // The empty type-11 frame's send errors are ignored; a link that stays
+                            // The empty Ping frame's send errors are ignored; a link that stays
                             // silent is closed at the 45-second check.
-                            try { SendFrame(lk, 11, new byte[0]); } catch { }
+                            try { SendFrame(lk, FrameType.Ping, new byte[0]); } catch { }
                         }
                     }
                 }
@@ -546,10 +546,10 @@ namespace FileLinkUI
         // 对端是否「此刻开着连接意图」（由 eng 信令驱动；210s 无续期视为关闭）
         public event Action<string, bool> RemoteEngEvt // (peerId,on)
         {
-            // Handlers are added and removed under punchLock. The raisers copy ft into a local
+            // Handlers are added and removed under punchLock. The raisers copy remoteEngHandlers into a local
             // first and ignore handler exceptions.
-            add { lock (punchLock) ft += value; }
-            remove { lock (punchLock) ft -= value; }
+            add { lock (punchLock) remoteEngHandlers += value; }
+            remove { lock (punchLock) remoteEngHandlers -= value; }
         }
 
         public bool RemoteEngaged(string peerId)
@@ -573,7 +573,7 @@ namespace FileLinkUI
             lock (punchLock) had = peerEngaged.Remove(peerId);
             // The event fires only if an entry existed, so repeated clears notify once.
             if (!had) return;
-            var ev = ft;
+            var ev = remoteEngHandlers;
             if (ev != null) { try { ev(peerId, false); } catch { } }
         }
 
@@ -588,7 +588,7 @@ namespace FileLinkUI
                 PeerWants(peerId);
             }
             else lock (punchLock) peerEngaged.Remove(peerId);
-            var ev = ft;
+            var ev = remoteEngHandlers;
             if (ev != null) { try { ev(peerId, on); } catch { } }
         }
 

@@ -1,7 +1,7 @@
 /*
  * Handles the transfer lifecycle on both sides of a link. On the receiving side it stores
  * clipboard text, writes file chunks, and on the end message checks length and SHA-256 and replies
- * with code 6. On the sending side, SendFiles and SendText add tasks to Tasks under taskLock and
+ * with a Result frame. On the sending side, SendFiles and SendText add tasks to Tasks under taskLock and
  * pass them to Enqueue. Enqueue keeps one queue and one background Drain thread per peer, under
  * sendLock. Drain hands each task to RunText or RunSendCore, which sends an offer, waits for
  * StartOffset, streams chunks and then sends the hash. TogglePause, Retry and CancelTransfer work
@@ -112,7 +112,7 @@ namespace FileLinkUI
         /// <summary>
         /// Handles the sender's end message. It closes the partial file, finishes the hash, and
         /// compares both length and hash with the peer's "sha256". Whenever a current incoming task
-        /// exists, it replies with code 6 carrying fid, ok and the local hash, even after an
+        /// exists, it replies with a Result frame carrying fid, ok and the local hash, even after an
         /// exception.
         /// </summary>
         private void OnEnd(Link l, Dictionary<string, object> m)
@@ -121,7 +121,7 @@ namespace FileLinkUI
             // Only the link's single current incoming task can be finished; with none, the message
             // is ignored and no reply is sent.
             if (x == null) return;
-            string thash = J.Str(m, "sha256");
+            string thash = Json.Str(m, "sha256");
             bool ok = false;
             string got = "";
             try
@@ -179,7 +179,7 @@ namespace FileLinkUI
             res["fid"] = x.Fid;
             res["ok"] = ok;
             res["sha256"] = got;
-            SendJson(l, 6, res);
+            SendJson(l, FrameType.Result, res);
             TasksDirty();
         }
 
@@ -370,7 +370,7 @@ namespace FileLinkUI
             if (l == null) { Fail(t, why); return; }
             // The whole text goes as one code-8 frame of UTF-8 bytes; the task is done as soon as
             // the frame is sent, with no acknowledgement.
-            if (!SendFrame(l, 8, Encoding.UTF8.GetBytes(t.TextPayload)))
+            if (!SendFrame(l, FrameType.Text, Encoding.UTF8.GetBytes(t.TextPayload)))
             { Fail(t, "发送失败"); return; }
             t.State = "done";
             t.Bytes = t.Size;
@@ -417,11 +417,11 @@ namespace FileLinkUI
             offer["fid"] = t.Fid;
             offer["name"] = t.Name;
             offer["size"] = t.Size;
-            if (!SendJson(l, 2, offer)) { Fail(t, "发送失败"); return; }
+            if (!SendJson(l, FrameType.Meta, offer)) { Fail(t, "发送失败"); return; }
             // 等对方回断点（约 30 秒），期间定期重发 offer
             int wls = 0;
             // The receiver's reply sets StartOffset. The loop allows 300 checks of 100 ms (about
-            // 30 s), resends the offer every PoolExtra checks, and stops early if a resend fails.
+            // 30 s), resends the offer every 4 checks, and stops early if a resend fails.
             while (t.StartOffset < 0 && !t.Rejected && !t.Cancelled && wls < 300)
             {
                 // If the link dies while waiting, the task is suspended for resuming rather than
@@ -429,7 +429,7 @@ namespace FileLinkUI
                 if (!l.Alive) { Suspend(t); return; }
                 Thread.Sleep(100);
                 wls++;
-                if (wls % PoolExtra == 0 && !SendJson(l, 2, offer)) break;
+                if (wls % 4 == 0 && !SendJson(l, FrameType.Meta, offer)) break;
             }
             if (t.Rejected) { Fail(t, "对方拒绝接收", false); return; }
             if (t.StartOffset < 0)
@@ -491,7 +491,7 @@ namespace FileLinkUI
                     byte[] chunk = new byte[n];
                     Buffer.BlockCopy(buf, 0, chunk, 0, n);
                     h.TransformBlock(chunk, 0, n, null, 0);
-                    if (!SendFrame(l, 4, chunk)) { ok = false; break; }
+                    if (!SendFrame(l, FrameType.Data, chunk)) { ok = false; break; }
                     // Bytes advances only after SendFrame succeeds, so it never counts a chunk the
                     // link refused.
                     t.Bytes += n;
@@ -511,9 +511,9 @@ namespace FileLinkUI
             var end = new Dictionary<string, object>();
             end["fid"] = t.Fid;
             end["sha256"] = hash;
-            // The end message (code 5) carries the full-file hash; its send result is ignored. The
+            // The End frame carries the full-file hash; its send result is ignored. The
             // task stays in "run" with VerifyPending set until the receiver's result arrives.
-            SendJson(l, 5, end);
+            SendJson(l, FrameType.End, end);
             t.VerifyPending = true;
             t.VerifySince = DateTime.Now;
             t.Progress = 100;
@@ -632,7 +632,7 @@ namespace FileLinkUI
                             + "，对端 " + NatName(peer.Nat);
                         if (peer.Proto < 2)
                             err += "，对端还是旧版程序（只有 1 个 UDP 端口配合，命中率很低），请让对方更新到同一版本";
-                        else if (ps != null && Interlocked.Read(ref ps.GotP) == 0)
+                        else if (ps != null && Interlocked.Read(ref ps.PunchesSeen) == 0)
                             err += "，多轮端口扫描都没碰到对方的真实端口（随机对称型），可重试一次";
                         else
                             err += "，收到过对方的包但握手没完成，可重试一次";
@@ -648,8 +648,8 @@ namespace FileLinkUI
         /// <summary>接收方的最终校验结果</summary>
         private void OnResult(Link l, Dictionary<string, object> m)
         {
-            string fid = J.Str(m, "fid");
-            bool ok = J.Bool(m, "ok");
+            string fid = Json.Str(m, "fid");
+            bool ok = Json.Bool(m, "ok");
             Xfer x = FindSender(fid);
             // A result for an unknown fid is ignored.
             if (x == null) return;
@@ -665,7 +665,7 @@ namespace FileLinkUI
             else
             {
                 x.State = "fail";
-                x.Err = J.Str(m, "reason");
+                x.Err = Json.Str(m, "reason");
                 // An empty reason is replaced with a generic receiver-failed text.
                 if (x.Err.Length == 0) x.Err = "对方校验失败";
                 Toast("校验失败：" + x.Name);
@@ -701,8 +701,8 @@ namespace FileLinkUI
                 var pm = new Dictionary<string, object>();
                 pm["fid"] = t.Fid;
                 pm["pause"] = p ? 1 : 0;
-                // The peer receives the new pause state as code 9 with pause 1 or 0.
-                SendJson(plink, 9, pm);
+                // The peer receives the new pause state as a Pause frame with pause 1 or 0.
+                SendJson(plink, FrameType.Pause, pm);
             }
             if (p)
             {
@@ -761,7 +761,7 @@ namespace FileLinkUI
                 var rq = new Dictionary<string, object>();
                 rq["fid"] = t.Fid;
                 Link rl = GetLink(t.PeerId);
-                bool sentR = rl != null && SendJson(rl, 13, rq);
+                bool sentR = rl != null && SendJson(rl, FrameType.Resume, rq);
                 // 没有链路或发送失败时改走信令
                 if (!sentR) PostSignal(t.PeerId, "resume", rq);
                 MarkUrgent(t.PeerId, UrgentSeconds);
@@ -803,7 +803,7 @@ namespace FileLinkUI
         public void CancelTransfer(Xfer t)
         {
             if (t == null) return;
-            // Only active tasks notify the peer: code 10 over the link, or a "cancel" signal
+            // Only active tasks notify the peer: a Cancel frame over the link, or a "cancel" signal
             // without one. A task with no fid notifies nobody.
             bool cancelled = t.State == "run" || t.State == "pause" || t.State == "wait"
                              || t.State == "resume";
@@ -814,7 +814,7 @@ namespace FileLinkUI
                 {
                     var m = new Dictionary<string, object>();
                     m["fid"] = t.Fid;
-                    SendJson(l, 10, m);
+                    SendJson(l, FrameType.Cancel, m);
                 }
                 else if (t.Fid != null && t.Fid.Length > 0)
                 {
@@ -885,13 +885,13 @@ namespace FileLinkUI
         {
             if (t == null) return;
             // A cancelled task has already told the peer, so no second notice is sent. Otherwise
-            // code 10 goes over the link, or a "cancel" signal goes out when a peer id exists.
+            // a Cancel frame goes over the link, or a "cancel" signal goes out when a peer id exists.
             if (notify && !t.Cancelled && t.Fid != null && t.Fid.Length > 0)
             {
                 Link cl = GetLink(t.PeerId);
                 if (cl != null)
                 {
-                    SendJson(cl, 10, FidDict(t.Fid));
+                    SendJson(cl, FrameType.Cancel, FidDict(t.Fid));
                 }
                 else if (t.PeerId != null && t.PeerId.Length > 0)
                 {

@@ -34,7 +34,7 @@ namespace FileLinkUI
             {
                 // A cancel is matched only by fid. ApplyRemoteCancel ignores a null task, so a
                 // cancel for an unknown fid is harmless.
-                ApplyRemoteCancel(FindByFid(J.Str(data, "fid")));
+                ApplyRemoteCancel(FindByFid(Json.Str(data, "fid")));
                 return;
             }
             if (type == "resume") { OnResumeRequest(from, data); return; }
@@ -43,7 +43,7 @@ namespace FileLinkUI
             {
                 if (FindPeer(from) == null) return;
                 // Any positive "on" value means engaged. A missing or zero value clears the flag.
-                bool on = J.Long(data, "on") > 0;
+                bool on = Json.Long(data, "on") > 0;
                 if (on) Log("对方正在连接本机：" + pname);
                 SetRemoteEngaged(from, on);
                 return;
@@ -60,19 +60,19 @@ namespace FileLinkUI
             if (type == "punch-abort")
             {
                 if (FindPeer(from) == null) return;
-                Log("对端放弃了本次打洞：" + pname + "（" + J.Str(data, "reason") + "）");
+                Log("对端放弃了本次打洞：" + pname + "（" + Json.Str(data, "reason") + "）");
                 return;
             }
             if (type == "addr" || type == "connect")
             {
                 Peer p = FindPeer(from);
                 if (p == null) return;
-                bool wantTcp = J.Long(data, "want") > 0;
+                bool wantTcp = Json.Long(data, "want") > 0;
                 // Addresses are stored before the hangup check, so a blocked peer still has
                 // up-to-date endpoints for later use.
                 ApplyAddr(p, data);
                 if (HangupBlocked(from)) return;
-                string sid = J.Str(data, "s");
+                string sid = Json.Str(data, "s");
                 Link cur = GetLink(from);
                 // A different non-empty session id "s" from a peer that already has a link means
                 // the peer process started again. The old link and its runtime state are dropped
@@ -147,7 +147,7 @@ namespace FileLinkUI
         // 对方（收端）改口说「给我续传」——发送端收到这条信令
         void OnResumeRequest(string from, Dictionary<string, object> d)
         {
-            string rfid = J.Str(d, "fid");
+            string rfid = Json.Str(d, "fid");
             Xfer t = FindByFid(rfid);
             // Only a send task (Dir 0) that is not yet finished can be resumed. A finished task
             // ignores the request quietly. Any other case sends a cancel back, so the receiver
@@ -197,9 +197,9 @@ namespace FileLinkUI
         }
         void OnRemoteOffer(string from, string pname, Dictionary<string, object> d)
         {
-            string fidS = J.Str(d, "fid");
-            string nm = J.Str(d, "name");
-            long sz = J.Long(d, "size");
+            string fidS = Json.Str(d, "fid");
+            string nm = Json.Str(d, "name");
+            long sz = Json.Long(d, "size");
             // An offer with an empty fid or name is dropped. The name is then passed through
             // SafeName before it is used to build a local path.
             if (fidS.Length == 0 || nm.Length == 0) return;
@@ -309,12 +309,12 @@ namespace FileLinkUI
                     t.Progress = t.Size > 0 ? db * 100.0 / t.Size : 0;
                     TasksDirty();
                     Log("重复发送请求（尚未接收，继续等确认）：" + t.Name);
-                    // Auto-accept wins. Otherwise the fr callback decides, and with no callback
+                    // Auto-accept wins. Otherwise the offerHandlers callback decides, and with no callback
                     // set the offer is accepted. This call runs while taskLock is still held.
                     if (autoAccept) AcceptOffer(t);
                     else
                     {
-                        Action<Xfer> x = fr;
+                        Action<Xfer> x = offerHandlers;
                         if (x != null) x(t);
                         else AcceptOffer(t);
                     }
@@ -362,7 +362,7 @@ namespace FileLinkUI
             if (autoAccept) AcceptOffer(t2);
             else
             {
-                Action<Xfer> x = fr;
+                Action<Xfer> x = offerHandlers;
                 if (x != null) x(t2);
                 else AcceptOffer(t2);
             }
@@ -374,9 +374,9 @@ namespace FileLinkUI
         /// </summary>
         void OnOfferOk(string from, Dictionary<string, object> d)
         {
-            string fidS = J.Str(d, "fid");
-            bool ok = J.Long(d, "ok") > 0;
-            long off = J.Long(d, "offset");
+            string fidS = Json.Str(d, "fid");
+            bool ok = Json.Long(d, "ok") > 0;
+            long off = Json.Long(d, "offset");
             Xfer t = null;
             lock (taskLock)
             {
@@ -389,7 +389,7 @@ namespace FileLinkUI
             if (!ok) { t.Rejected = true; t.Cancelled = true; Fail(t, "对方拒绝接收", false); return; }
             // Only the first resume offset is taken while StartOffset is negative. Later offers
             // keep the offset already set until OnResumeRequest resets it to -1.
-            if (J.Long(d, "resume") > 0 && t.StartOffset < 0) t.StartOffset = off;
+            if (Json.Long(d, "resume") > 0 && t.StartOffset < 0) t.StartOffset = off;
             t.Rejected = false;
             t.Accepted = true;
             // Accepting marks the peer as urgent and wanted, so that a direct link gets set up for
@@ -411,8 +411,8 @@ namespace FileLinkUI
         /// </summary>
         void ApplyAddr(Peer p, Dictionary<string, object> d)
         {
-            string pub = J.Str(d, "pub");
-            int port = (int)J.Long(d, "port");
+            string pub = Json.Str(d, "pub");
+            int port = (int)Json.Long(d, "port");
             // The TCP public endpoint changes only when both address and port are present, so a
             // partial message keeps the old values.
             if (pub.Length > 0 && port > 0)
@@ -421,8 +421,8 @@ namespace FileLinkUI
                     Log("对端地址 " + p.Name + " → " + pub + ":" + port);
                 p.Pub = pub; p.PubPort = port;
             }
-            string uip = J.Str(d, "udpip");
-            int upt = (int)J.Long(d, "udpport");
+            string uip = Json.Str(d, "udpip");
+            int upt = (int)Json.Long(d, "udpport");
             // Without both a UDP address and a positive port, the method returns before punching,
             // and the UDP fields stay as they were.
             if (uip.Length == 0 || upt <= 0) return;
@@ -431,9 +431,9 @@ namespace FileLinkUI
             p.UdpIp = uip;
             p.UdpPort = upt;
             p.UdpSeen = DateTime.Now;
-            p.Proto = (int)J.Long(d, "v");
-            p.Nat = J.Str(d, "nat");
-            p.Udp6Port = (int)J.Long(d, "udp6port");
+            p.Proto = (int)Json.Long(d, "v");
+            p.Nat = Json.Str(d, "nat");
+            p.Udp6Port = (int)Json.Long(d, "udp6port");
             // The port list and IPv6 list are rebuilt from each message. A message without "ports"
             // or "v6" leaves them empty.
             p.UdpPorts = new int[0];
@@ -642,17 +642,17 @@ namespace FileLinkUI
                     // The 7000 timeout limits the wait for the reply hello. It is reset to -1
                     // after the handshake, so the reader thread started next is not cut off.
                     st.ReadTimeout = 7000;
-                    byte[] hb = BuildFrame(1, Encoding.UTF8.GetBytes(HelloJson()), null, null);
+                    byte[] hb = BuildFrame(FrameType.Hello, Encoding.UTF8.GetBytes(HelloJson()), null, null);
                     st.Write(hb, 0, hb.Length);
                     Frame r = ReadFrame(st, false, null, null);
                     if (r == null || r.Type != 1)
                         throw new Exception("对端未握手");
-                    Dictionary<string, object> m = J.Dict(J.Parse(Encoding.UTF8.GetString(r.Body)));
+                    Dictionary<string, object> m = Json.Dict(Json.Parse(Encoding.UTF8.GetString(r.Body)));
                     // A reply from a peer with a different room tag ends the handshake through the
                     // catch block.
-                    if (J.Str(m, "r") != RoomTag())
+                    if (Json.Str(m, "r") != RoomTag())
                         throw new Exception("房间口令不一致");
-                    k.PeerSession = J.Str(m, "s");
+                    k.PeerSession = Json.Str(m, "s");
                     // RTT is the time from before sending the hello to after reading the reply.
                     k.Rtt = (int)(DateTime.Now - t0).TotalMilliseconds;
                     k.Encrypted = true;
@@ -698,17 +698,17 @@ namespace FileLinkUI
                 try
                 {
                     // The accept side waits up to 8000 for the dialler's hello. A missing frame or
-                    // a frame that isn't type 1 returns quietly, and finally then closes the
+                    // a frame that isn't Hello returns quietly, and finally then closes the
                     // stream.
                     st.ReadTimeout = 8000;
                     Frame f = ReadFrame(st, false, null, null);
                     if (f == null || f.Type != 1) return;
-                    Dictionary<string, object> d = J.Dict(J.Parse(
+                    Dictionary<string, object> d = Json.Dict(Json.Parse(
                         Encoding.UTF8.GetString(f.Body)));
-                    string pid = J.Str(d, "id");
+                    string pid = Json.Str(d, "id");
                     peerTag = pid;
-                    string pname = J.Str(d, "name");
-                    if (pid.Length == 0 || J.Str(d, "r") != RoomTag())
+                    string pname = Json.Str(d, "name");
+                    if (pid.Length == 0 || Json.Str(d, "r") != RoomTag())
                     {
                         Log("拒绝 UDP 入站：房间口令不一致");
                         return;
@@ -727,7 +727,7 @@ namespace FileLinkUI
                     Link oldL = GetLink(pid);
                     if (oldL != null)
                     {
-                        string ns0 = J.Str(d, "s");
+                        string ns0 = Json.Str(d, "s");
                         // An existing link is replaced only when both sides carry different
                         // non-empty session ids. Otherwise the old link stays, and this stream is
                         // closed and its session dropped in finally.
@@ -739,13 +739,13 @@ namespace FileLinkUI
                     Link k = new Link();
                     k.Outbound = false;
                     k.PeerId = pid; k.PeerName = pname;
-                    k.PeerSession = J.Str(d, "s");
+                    k.PeerSession = Json.Str(d, "s");
                     k.Tcp = null; k.Stream = st;
                     DeriveKeys(room, MyId, pid, out k.EncKey, out k.MacKey);
                     k.Alive = true;
                     // The hello reply is written only after the checks pass, so the dialler's
                     // ReadFrame gets an answer only for an accepted session.
-                    byte[] hb = BuildFrame(1, Encoding.UTF8.GetBytes(HelloJson()), null, null);
+                    byte[] hb = BuildFrame(FrameType.Hello, Encoding.UTF8.GetBytes(HelloJson()), null, null);
                     st.Write(hb, 0, hb.Length);
                     k.Encrypted = true;
                     st.ReadTimeout = -1;

@@ -54,7 +54,7 @@ namespace FileLinkUI
     }
 
     // 协议帧类型（首字节 1..13 为类型）
-    internal static class F
+    internal static class FrameType
     {
         public const byte Hello = 0x01, Meta = 0x02, Start = 0x03, Data = 0x04, End = 0x05,
             Result = 0x06, Bye = 0x07, Text = 0x08, Pause = 0x09, Cancel = 0x0A, Ping = 0x0B, Pong = 0x0C, Resume = 0x0D;

@@ -3,7 +3,7 @@
  * shapes once in the constructor, and each Set call then rebuilds the arc geometry, head position,
  * colours and label from the given percent and state. Spark keeps a sliding window of samples and
  * redraws everything from that list whenever a value is pushed, the baseline flag changes or the
- * canvas is resized. J parses text with recursive calls that share one index passed by ref,
+ * canvas is resized. Json parses text with recursive calls that share one index passed by ref,
  * producing dictionaries, lists, strings, bools, longs, doubles or null; its accessors read those
  * shapes with defaults, and Serialize writes the same shapes back.
  */
@@ -38,7 +38,7 @@ namespace FileLinkUI {
             Root = new Grid { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center };
             var cv = new Canvas { Width = size, Height = size };
             Root.Children.Add(cv);
-            var track = new Ellipse { Width = r*2, Height = r*2, Stroke = MainWindow_LineBrush(), StrokeThickness = 3 };
+            var track = new Ellipse { Width = r*2, Height = r*2, Stroke = LineBrush(), StrokeThickness = 3 };
             track.Margin = new Thickness(0);
             cv.Children.Add(track);
             // An Ellipse is placed by its top-left corner, so it is shifted by one radius from the
@@ -57,7 +57,7 @@ namespace FileLinkUI {
                                      Foreground=new SolidColorBrush(Color.FromRgb(148,160,181)) };
             Root.Children.Add(Center);
         }
-        static Brush MainWindow_LineBrush(){ return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF1E2838")); }
+        static Brush LineBrush(){ return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF1E2838")); }
         /// <summary>
         /// Each call replaces the arc geometry and creates new brushes; while spinning, the head
         /// advances 24 degrees per call, so 15 calls make one full turn and the speed follows how
@@ -210,7 +210,7 @@ namespace FileLinkUI {
         }
     }
     // Compact JSON reader/writer.
-    internal static class J {
+    internal static class Json {
         /// <summary>
         /// Reads one value from index 0 and ignores any text after it; empty or whitespace-only
         /// input yields null.
