@@ -315,7 +315,7 @@ namespace FileLinkUI
                 Frame f = ReadFrame(ns, false, null, null);
                 // A first frame that is missing or not Hello closes the socket without a log
                 // line.
-                if (f == null || f.Type != 1) { c.Close(); return; }
+                if (f == null || f.Type != FrameType.Hello) { c.Close(); return; }
                 var h = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body)));
                 string rid = Json.Str(h, "id"), rname = Json.Str(h, "name"), rroom = Json.Str(h, "r");
                 if (rid.Length == 0 || rroom != RoomTag()) { Log("拒绝入站连接：房间口令不一致"); c.Close(); return; }
@@ -426,7 +426,7 @@ namespace FileLinkUI
                     // The outbound side writes first and then waits, which mirrors HandleAccepted
                     // reading first.
                     Frame f = ReadFrame(ns, false, null, null);
-                    if (f == null || f.Type != 1) throw new Exception("对端未握手");
+                    if (f == null || f.Type != FrameType.Hello) throw new Exception("对端未握手");
                     var h = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body)));
                     // A room tag mismatch is thrown so the catch below closes this candidate and
                     // the loop moves on to the next.

@@ -645,7 +645,7 @@ namespace FileLinkUI
                     byte[] hb = BuildFrame(FrameType.Hello, Encoding.UTF8.GetBytes(HelloJson()), null, null);
                     st.Write(hb, 0, hb.Length);
                     Frame r = ReadFrame(st, false, null, null);
-                    if (r == null || r.Type != 1)
+                    if (r == null || r.Type != FrameType.Hello)
                         throw new Exception("对端未握手");
                     Dictionary<string, object> m = Json.Dict(Json.Parse(Encoding.UTF8.GetString(r.Body)));
                     // A reply from a peer with a different room tag ends the handshake through the
@@ -702,7 +702,7 @@ namespace FileLinkUI
                     // stream.
                     st.ReadTimeout = 8000;
                     Frame f = ReadFrame(st, false, null, null);
-                    if (f == null || f.Type != 1) return;
+                    if (f == null || f.Type != FrameType.Hello) return;
                     Dictionary<string, object> d = Json.Dict(Json.Parse(
                         Encoding.UTF8.GetString(f.Body)));
                     string pid = Json.Str(d, "id");
@@ -777,7 +777,7 @@ namespace FileLinkUI
             {
                 // Packets shorter than 15 bytes are ignored, and so is any packet arriving after
                 // shutdown. Bytes 3 to 10 hold the 8-byte session id.
-                if (d.Length < 15 || via == null || !running) return;
+                if (d.Length < UdpStream.HDR || via == null || !running) return;
                 byte[] sid = new byte[8];
                 Buffer.BlockCopy(d, 3, sid, 0, 8);
                 UdpStream st = GetSession(sid);
