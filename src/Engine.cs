@@ -217,11 +217,11 @@ namespace FileLinkUI
                     if (t.State == "done") { Tasks.Remove(t); break; }
                     if (t.State == "fail")
                     {
-                        long d2 = OnDiskBytes(t);
+                        long onDisk = OnDiskBytes(t);
                         // A failed task whose part file is already at least the full size is
                         // treated as corrupt and received again from zero. For example, Size 1000
-                        // with 1000 bytes on disk deletes the files and sets d2 to 0.
-                        if (t.Size > 0 && d2 >= t.Size)
+                        // with 1000 bytes on disk deletes the files and sets onDisk to 0.
+                        if (t.Size > 0 && onDisk >= t.Size)
                         {
                             try { if (File.Exists(t.LocalPath)) File.Delete(t.LocalPath); }
                             catch (Exception) { }
@@ -231,13 +231,13 @@ namespace FileLinkUI
                                     File.Delete(t.LocalPath + ".fid");
                             }
                             catch (Exception) { }
-                            d2 = 0;
+                            onDisk = 0;
                             Log("失败断点已写满整份文件，按损坏处理并重收：" + t.Name);
                         }
                         if (t.Recv != null) { try { t.Recv.Flush(); t.Recv.Close(); } catch (Exception) { } t.Recv = null; }
                         lock (t.PauseBuf) t.PauseBuf.Clear();
-                        t.Bytes = d2;
-                        t.Progress = t.Size > 0 ? d2 * 100.0 / t.Size : 0;
+                        t.Bytes = onDisk;
+                        t.Progress = t.Size > 0 ? onDisk * 100.0 / t.Size : 0;
                         // Accepted is set to false here, so a task revived from failure always
                         // goes through the not-yet-accepted path below.
                         t.State = "wait"; t.Accepted = false; t.Rejected = false; t.Cancelled = false;
@@ -250,7 +250,7 @@ namespace FileLinkUI
                         // The same offer also comes over the link (RunSendCore); when that one won
                         // the race and receiving has started on a live link, this copy is ignored.
                         if (t.StartSent && GetLink(from) != null) return;
-                        long d2 = 0;
+                        long onDisk = 0;
                         string pp = t.LocalPath;
                         try
                         {
@@ -259,35 +259,35 @@ namespace FileLinkUI
                             // resets it to 0, and so does any read error.
                             if (File.Exists(pp) && File.Exists(pp + ".fid")
                                 && File.ReadAllText(pp + ".fid").Trim() == fidS)
-                                d2 = new FileInfo(pp).Length;
-                            if (d2 > t.Size) d2 = 0;
+                                onDisk = new FileInfo(pp).Length;
+                            if (onDisk > t.Size) onDisk = 0;
                         }
-                        catch (Exception) { d2 = 0; }
+                        catch (Exception) { onDisk = 0; }
                         if (t.Recv != null) { try { t.Recv.Flush(); t.Recv.Close(); } catch (Exception) { } t.Recv = null; }
-                        t.Bytes = d2;
+                        t.Bytes = onDisk;
                         t.State = "wait";
                         t.Accepted = true;
                         t.StartSent = false;
                         t.Restored = false;
                         t.Err = null;
-                        t.Progress = t.Size > 0 ? d2 * 100.0 / t.Size : 0;
+                        t.Progress = t.Size > 0 ? onDisk * 100.0 / t.Size : 0;
                         var ok = new Dictionary<string, object>();
                         ok["fid"] = fidS;
                         ok["ok"] = 1;
                         // The offset goes back with resume=1, so the sender can seek there. For
                         // example, 52428800 bytes on disk is sent as the offset and logged as 50MB
                         // through integer division.
-                        ok["offset"] = d2;
+                        ok["offset"] = onDisk;
                         ok["resume"] = 1;
                         PostSignal(from, "offerok", ok);
                         MarkUrgent(from, UrgentSeconds);
                         PeerWants(from);
                         TasksDirty();
-                        Log("续传请求（信令）" + t.Name + " · 断点 " + (d2 / 1024 / 1024) + "MB");
-                        Link lk2 = GetLink(from);
+                        Log("续传请求（信令）" + t.Name + " · 断点 " + (onDisk / 1024 / 1024) + "MB");
+                        Link lk = GetLink(from);
                         // If a link already exists, receiving starts at once. Otherwise it is left
                         // for when a link comes up.
-                        if (lk2 != null) BeginReceive(t, lk2);
+                        if (lk != null) BeginReceive(t, lk);
                         return;
                     }
                     // 尚未接受的同一请求再次到达：按断点刷新后重新等确认。
@@ -323,48 +323,48 @@ namespace FileLinkUI
             }
             // A new receive task writes to dir/name.p2p-part and keeps its fid in a .fid sidecar
             // next to it. Both files are used to match a resume later.
-            string pp2 = Path.Combine(dir, nm + ".p2p-part");
-            long db2 = 0;
-            string meta = pp2 + ".fid";
+            string partPath = Path.Combine(dir, nm + ".p2p-part");
+            long resumeAt = 0;
+            string meta = partPath + ".fid";
             try
             {
-                if (File.Exists(pp2) && File.Exists(meta)
+                if (File.Exists(partPath) && File.Exists(meta)
                     && File.ReadAllText(meta).Trim() == fidS)
-                    db2 = new FileInfo(pp2).Length;
+                    resumeAt = new FileInfo(partPath).Length;
                 // The resume point is reset when the part file is larger than the offered size.
                 // For example, a 30 MB part for a 100 MB offer gives Bytes 31457280 and Progress
                 // 30.
-                if (db2 > sz) db2 = 0;
+                if (resumeAt > sz) resumeAt = 0;
             }
-            catch (Exception) { db2 = 0; }
-            Xfer t2 = new Xfer
+            catch (Exception) { resumeAt = 0; }
+            Xfer task = new Xfer
             {
                 Fid = fidS,
                 Name = nm,
                 Ext = ExtOf(nm),
                 Size = sz,
-                Bytes = db2,
-                Progress = sz > 0 ? db2 * 100.0 / sz : 0,
+                Bytes = resumeAt,
+                Progress = sz > 0 ? resumeAt * 100.0 / sz : 0,
                 Peer = pname.Length > 0 ? pname : from,
                 PeerId = from,
                 Dir = 1,
                 State = "wait",
-                LocalPath = pp2,
+                LocalPath = partPath,
                 Time = DateTime.Now.ToString("HH:mm"),
                 ViaSignal = true
             };
             // New tasks go to the front of the list. The insert takes taskLock again because the
             // search lock above has already been released.
-            lock (taskLock) Tasks.Insert(0, t2);
+            lock (taskLock) Tasks.Insert(0, task);
             TasksDirty();
-            if (db2 > 0) Log("发现断点 " + (db2 / 1024 / 1024) + "MB · " + nm);
-            Log("收到发送请求（信令）" + nm + " ← " + t2.Peer);
-            if (autoAccept) AcceptOffer(t2);
+            if (resumeAt > 0) Log("发现断点 " + (resumeAt / 1024 / 1024) + "MB · " + nm);
+            Log("收到发送请求（信令）" + nm + " ← " + task.Peer);
+            if (autoAccept) AcceptOffer(task);
             else
             {
                 Action<Xfer> x = offerHandlers;
-                if (x != null) x(t2);
-                else AcceptOffer(t2);
+                if (x != null) x(task);
+                else AcceptOffer(task);
             }
         }
 
