@@ -727,12 +727,12 @@ namespace FileLinkUI
                     Link oldL = GetLink(pid);
                     if (oldL != null)
                     {
-                        string ns0 = Json.Str(d, "s");
+                        string newSession = Json.Str(d, "s");
                         // An existing link is replaced only when both sides carry different
                         // non-empty session ids. Otherwise the old link stays, and this stream is
                         // closed and its session dropped in finally.
-                        if (ns0.Length == 0 || oldL.PeerSession.Length == 0
-                            || ns0 == oldL.PeerSession)
+                        if (newSession.Length == 0 || oldL.PeerSession.Length == 0
+                            || newSession == oldL.PeerSession)
                             return;
                         Log("对端已重启（UDP 入站），准备替换旧链路：" + pname);
                     }
