@@ -35,7 +35,7 @@ namespace FileLinkUI
             linkLock = new object(), usessLock = new object(), sendLock = new object(), poolLock = new object();
         private readonly Dictionary<string, Link> links = new Dictionary<string, Link>();
         private readonly Dictionary<string, UdpStream> usessions = new Dictionary<string, UdpStream>();
-        private readonly HashSet<string> acceptingSid = new HashSet<string>();
+        private readonly HashSet<string> handshakingSid = new HashSet<string>();
         private readonly Dictionary<string, Queue<Xfer>> queues = new Dictionary<string, Queue<Xfer>>();
         private readonly HashSet<string> draining = new HashSet<string>();
         private readonly List<UdpPunch> pool = new List<UdpPunch>();

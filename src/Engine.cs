@@ -5,7 +5,7 @@
  * .fid sidecar holds the same fid. Address messages update the Peer record and trigger UDP
  * punching. A punched endpoint then becomes a UdpStream session keyed by an 8-byte id that both
  * sides derive the same way. The peer with the lower id dials the handshake and the other side
- * accepts it, while acceptingSid stops two handshakes from running on one session at once.
+ * accepts it, while handshakingSid stops two handshakes from running on one session at once.
  */
 using System;
 using System.Collections.Generic;
@@ -603,7 +603,7 @@ namespace FileLinkUI
             string key = SidKey(sid);
             // A handshake already running for this session id keeps its stream. This punch is not
             // logged again.
-            lock (usessLock) if (acceptingSid.Contains(key)) return;
+            lock (usessLock) if (handshakingSid.Contains(key)) return;
             Log("UDP 打洞成功：" + p.Name + " ↔ " + ep + "（本地 :" + via.LocalPort + "）");
             PunchTrace.Ev(p.Id, "udp_hit", "ep", ep, "local", via.LocalPort,
                           "adv_port", p.UdpPort);
@@ -623,10 +623,10 @@ namespace FileLinkUI
             string skey = SidKey(SidBytes(room, MyId, pid));
             lock (usessLock)
             {
-                // Dial and accept share acceptingSid, so only one handshake runs per session id.
+                // Dial and accept share handshakingSid, so only one handshake runs per session id.
                 // The key is removed in finally whatever the outcome.
-                if (acceptingSid.Contains(skey)) return;
-                acceptingSid.Add(skey);
+                if (handshakingSid.Contains(skey)) return;
+                handshakingSid.Add(skey);
             }
             var th = new Thread(new ThreadStart(delegate ()
             {
@@ -676,7 +676,7 @@ namespace FileLinkUI
                 }
                 finally
                 {
-                    lock (usessLock) acceptingSid.Remove(skey);
+                    lock (usessLock) handshakingSid.Remove(skey);
                 }
             }));
             th.IsBackground = true;
@@ -688,8 +688,8 @@ namespace FileLinkUI
             string key = SidKey(sid);
             lock (usessLock)
             {
-                if (acceptingSid.Contains(key)) return;
-                acceptingSid.Add(key);
+                if (handshakingSid.Contains(key)) return;
+                handshakingSid.Add(key);
             }
             new Thread(new ThreadStart(delegate ()
             {
@@ -766,7 +766,7 @@ namespace FileLinkUI
                     // Any path that did not register a link closes the stream and drops its
                     // session. This covers the early returns as well as exceptions.
                     if (!ok) { try { st.Close(); } catch (Exception) { } DropSession(sid); }
-                    lock (usessLock) acceptingSid.Remove(key);
+                    lock (usessLock) handshakingSid.Remove(key);
                 }
             })) { IsBackground = true }.Start();
         }
