@@ -64,8 +64,8 @@ namespace FileLinkUI
                     // order.
                     var ports = new int[] { 3478, 3478, 3478, 19302, 3478 };
                     int ok = 0;
-                    string m0 = "", h0 = "";
-                    int p0 = 0, sp0 = 0;
+                    string firstIp = "", firstHost = "";
+                    int firstPort = 0, firstStunPort = 0;
                     // 总预算约 3 秒
                     DateTime deadline = DateTime.Now.AddMilliseconds(3000);
                     // Servers are tried in order until two of them answer. If both report the same
@@ -83,8 +83,8 @@ namespace FileLinkUI
                             ok++;
                             // The first success is saved here because each later probe overwrites
                             // u.MapIp and u.MapPort.
-                            if (ok == 1) { m0 = u.MapIp; p0 = u.MapPort; h0 = hosts[i]; sp0 = ports[i]; }
-                            else { MyNat = (u.MapPort == p0 && u.MapIp == m0) ? "EIM" : "SYM"; break; }
+                            if (ok == 1) { firstIp = u.MapIp; firstPort = u.MapPort; firstHost = hosts[i]; firstStunPort = ports[i]; }
+                            else { MyNat = (u.MapPort == firstPort && u.MapIp == firstIp) ? "EIM" : "SYM"; break; }
                         }
                     }
                     if (ok == 0)
@@ -97,8 +97,8 @@ namespace FileLinkUI
                     if (ok == 1) MyNat = "UNK";
                     // Puts back the first server's mapping, which is the one advertised even when
                     // the second server saw a different port.
-                    u.MapIp = m0; u.MapPort = p0;
-                    stunHost = h0; stunPort = sp0;
+                    u.MapIp = firstIp; u.MapPort = firstPort;
+                    stunHost = firstHost; stunPort = firstStunPort;
                     Log("UDP 映射 " + u.MapIp + ":" + u.MapPort + " ↔ 本机 :" + u.LocalPort
                         + "。本机 UDP NAT：" + NatName(MyNat) + (ok == 1 ? "（只有一个 STUN 有响应，下次启动会再判）" : ""));
                     PunchTrace.Ev("*", "nat", "nat", MyNat, "map", u.MapIp + ":" + u.MapPort, "stuns_ok", ok);
