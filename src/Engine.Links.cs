@@ -173,7 +173,7 @@ namespace FileLinkUI
             env["from"] = MyId;
             env["to"] = to;
             env["type"] = type;
-            env["data"] = data == null ? (object)new Dictionary<string, object>() : data;
+            env["data"] = data == null ? new Dictionary<string, object>() : data;
             string body = Json.Serialize(env);
             var th = new Thread(() =>
             {
@@ -420,8 +420,7 @@ namespace FileLinkUI
                     DeriveKeys(room, MyId, p.Id, out l.EncKey, out l.MacKey);
                     // Rtt is the time from writing our hello to reading the peer's hello.
                     DateTime hst = DateTime.Now;
-                    byte[] hp = Encoding.UTF8.GetBytes(HelloJson());
-                    byte[] hello = BuildFrame(FrameType.Hello, hp, null, null);
+                    byte[] hello = BuildFrame(FrameType.Hello, Encoding.UTF8.GetBytes(HelloJson()), null, null);
                     ns.Write(hello, 0, hello.Length);
                     // The outbound side writes first and then waits, which mirrors HandleAccepted
                     // reading first.
@@ -611,8 +610,7 @@ namespace FileLinkUI
                     else
                     {
                         bool keepOut = string.CompareOrdinal(MyId, l.PeerId) < 0;
-                        bool wantOut = l.Outbound;
-                        if (wantOut != keepOut)
+                        if (l.Outbound != keepOut)
                         {
                             Log("去重：丢弃" + (l.Outbound ? "出站" : "入站") + "链路（我方 id " + MyId + " 对端 " + l.PeerId + "）");
                             return false;
