@@ -439,8 +439,7 @@ namespace FileLinkUI
                 {
                     var u = new UdpPunch();
                     u.Log = Log;
-                    var uu = u;
-                    u.DataHandler = (d, f) => OnUdpPacketVia(d, f, uu);
+                    u.DataHandler = (d, f) => OnUdpPacketVia(d, f, u);
                     u.PunchSeen = OnPunchSeen;
                     if (!u.Start()) break;
                     pool.Add(u);
