@@ -121,7 +121,7 @@ namespace FileLinkUI
             // Only the link's single current incoming task can be finished; with none, the message
             // is ignored and no reply is sent.
             if (x == null) return;
-            string thash = Json.Str(m, "sha256");
+            string peerHash = Json.Str(m, "sha256");
             bool ok = false;
             string got = "";
             try
@@ -136,7 +136,7 @@ namespace FileLinkUI
                 x.HashPrefixDone = false;
                 // Both tests must pass. E.g. 9 MB received of 10 MB fails with the length message
                 // whatever the hashes say; the hash comparison ignores letter case.
-                ok = x.Bytes == x.Size && string.Equals(got, thash, StringComparison.OrdinalIgnoreCase);
+                ok = x.Bytes == x.Size && string.Equals(got, peerHash, StringComparison.OrdinalIgnoreCase);
                 if (ok)
                 {
                     // The partial file at LocalPath is moved to the path FinalPath gives, and its
@@ -162,7 +162,7 @@ namespace FileLinkUI
                         : "SHA-256 校验不一致（断点数据可能损坏）";
                     Toast("校验失败：" + x.Name);
                     Log("接收校验失败 " + x.Name + " · 本地 " + x.Bytes + " / 应为 " + x.Size
-                        + " · 本地 SHA " + got + " / 对方 " + thash);
+                        + " · 本地 SHA " + got + " / 对方 " + peerHash);
                 }
             }
             catch (Exception e)
@@ -368,7 +368,7 @@ namespace FileLinkUI
             string why;
             Link l = EnsureLink(t.PeerId, out why);
             if (l == null) { Fail(t, why); return; }
-            // The whole text goes as one code-8 frame of UTF-8 bytes; the task is done as soon as
+            // The whole text goes as one Text frame of UTF-8 bytes; the task is done as soon as
             // the frame is sent, with no acknowledgement.
             if (!SendFrame(l, FrameType.Text, Encoding.UTF8.GetBytes(t.TextPayload)))
             { Fail(t, "发送失败"); return; }
@@ -419,17 +419,17 @@ namespace FileLinkUI
             offer["size"] = t.Size;
             if (!SendJson(l, FrameType.Meta, offer)) { Fail(t, "发送失败"); return; }
             // 等对方回断点（约 30 秒），期间定期重发 offer
-            int wls = 0;
+            int checks = 0;
             // The receiver's reply sets StartOffset. The loop allows 300 checks of 100 ms (about
             // 30 s), resends the offer every 4 checks, and stops early if a resend fails.
-            while (t.StartOffset < 0 && !t.Rejected && !t.Cancelled && wls < 300)
+            while (t.StartOffset < 0 && !t.Rejected && !t.Cancelled && checks < 300)
             {
                 // If the link dies while waiting, the task is suspended for resuming rather than
                 // failed.
                 if (!l.Alive) { Suspend(t); return; }
                 Thread.Sleep(100);
-                wls++;
-                if (wls % 4 == 0 && !SendJson(l, FrameType.Meta, offer)) break;
+                checks++;
+                if (checks % 4 == 0 && !SendJson(l, FrameType.Meta, offer)) break;
             }
             if (t.Rejected) { Fail(t, "对方拒绝接收", false); return; }
             if (t.StartOffset < 0)
@@ -601,7 +601,7 @@ namespace FileLinkUI
                     Link finalLink = null;
                     // After the 240 s window there is a grace period of 50 × 100 ms = 5 s for a
                     // handshake still under way.
-                    for (int k2 = 0; k2 < 50; k2++)
+                    for (int k = 0; k < 50; k++)
                     {
                         finalLink = GetLink(peerId);
                         if (finalLink != null) break;
@@ -692,19 +692,19 @@ namespace FileLinkUI
             // Any pause on either side makes the toggle a resume that clears both flags. E.g.
             // paused only by the peer: Paused stays false, PeerPaused is cleared, and pause 0 is
             // sent.
-            bool p = !t.Paused && !t.PeerPaused;
-            t.Paused = p;
+            bool pause = !t.Paused && !t.PeerPaused;
+            t.Paused = pause;
             t.PeerPaused = false;
             Link plink = GetLink(t.PeerId);
             if (plink != null)
             {
                 var pm = new Dictionary<string, object>();
                 pm["fid"] = t.Fid;
-                pm["pause"] = p ? 1 : 0;
+                pm["pause"] = pause ? 1 : 0;
                 // The peer receives the new pause state as a Pause frame with pause 1 or 0.
                 SendJson(plink, FrameType.Pause, pm);
             }
-            if (p)
+            if (pause)
             {
                 t.State = "pause";
                 Toast((t.Dir == 1 ? "已暂停接收：" : "已暂停：") + t.Name);
@@ -761,9 +761,9 @@ namespace FileLinkUI
                 var rq = new Dictionary<string, object>();
                 rq["fid"] = t.Fid;
                 Link rl = GetLink(t.PeerId);
-                bool sentR = rl != null && SendJson(rl, FrameType.Resume, rq);
+                bool sent = rl != null && SendJson(rl, FrameType.Resume, rq);
                 // 没有链路或发送失败时改走信令
-                if (!sentR) PostSignal(t.PeerId, "resume", rq);
+                if (!sent) PostSignal(t.PeerId, "resume", rq);
                 MarkUrgent(t.PeerId, UrgentSeconds);
                 PeerWants(t.PeerId);
                 Toast("已请求对方续传：" + t.Name);
