@@ -80,11 +80,11 @@ namespace FileLinkUI {
                     using (System.Security.Cryptography.RNGCryptoServiceProvider rng = new System.Security.Cryptography.RNGCryptoServiceProvider()) {
                         long left = n;
                         while (left > 0) {
-                            int take2 = left > buf.Length ? buf.Length : (int)left;
-                            byte[] tmp = new byte[take2];
-                            rng.GetBytes(tmp);
-                            f.Write(tmp, 0, take2);
-                            left -= take2;
+                            int take = left > buf.Length ? buf.Length : (int)left;
+                            byte[] chunk = new byte[take];
+                            rng.GetBytes(chunk);
+                            f.Write(chunk, 0, take);
+                            left -= take;
                         }
                     }
                 }
@@ -123,10 +123,10 @@ namespace FileLinkUI {
                     if (!linkSeen && a.GetLink(b.MyId) != null && a.GetLink(b.MyId).Tcp == null) { linkSeen = true; rep.AppendLine("UDP 链路建立耗时 : " + (DateTime.Now - t0).TotalSeconds.ToString("F1") + " 秒"); }
                     if (got.Length > 0) break;
                 }
-                string src2 = System.IO.Path.Combine(db, name);
-                if (!System.IO.File.Exists(src2)) { string alt = System.IO.Path.Combine(dir, name); if (System.IO.File.Exists(alt)) src2 = alt; }
-                bool has = System.IO.File.Exists(src2);
-                string h1 = SelfTest.Sha256File(src), h2 = has ? SelfTest.Sha256File(src2) : "";
+                string received = System.IO.Path.Combine(db, name);
+                if (!System.IO.File.Exists(received)) { string alt = System.IO.Path.Combine(dir, name); if (System.IO.File.Exists(alt)) received = alt; }
+                bool has = System.IO.File.Exists(received);
+                string h1 = SelfTest.Sha256File(src), h2 = has ? SelfTest.Sha256File(received) : "";
                 // Passing needs three things together: a done state, the received file present,
                 // and equal hashes compared without regard to case.
                 pass = got == "done" && has && string.Equals(h1, h2, System.StringComparison.OrdinalIgnoreCase);
@@ -209,9 +209,9 @@ namespace FileLinkUI {
                     if (ts > 0) { try { t.Time = new DateTime(ts).ToString("MM-dd HH:mm"); } catch (System.Exception) { } }
                     t.Restored = true;
                     t.Accepted = Json.Long(d, "accepted") > 0;
-                    string stV = Json.Str(d, "state");
-                    if (stV == "done") { t.State = "done"; t.Progress = 100; if (t.Bytes <= 0) t.Bytes = t.Size; }
-                    else if (stV == "fail") { t.State = "fail"; t.Err = Json.Str(d, "err"); if (t.Err.Length == 0) t.Err = "上次传输失败"; }
+                    string state = Json.Str(d, "state");
+                    if (state == "done") { t.State = "done"; t.Progress = 100; if (t.Bytes <= 0) t.Bytes = t.Size; }
+                    else if (state == "fail") { t.State = "fail"; t.Err = Json.Str(d, "err"); if (t.Err.Length == 0) t.Err = "上次传输失败"; }
                     else {
                         // Anything not done or fail comes back as resume. Progress is Bytes /
                         // Size, e.g. 512 of 1024 gives 50, capped at 100; a size of 0 leaves
@@ -318,7 +318,7 @@ namespace FileLinkUI {
                         d["ts"] = t.Ts;
                         d["path"] = t.LocalPath == null ? "" : t.LocalPath;
                         d["err"] = t.Err == null ? "" : t.Err;
-                        d["accepted"] = t.Accepted ? (long)1 : 0L;
+                        d["accepted"] = t.Accepted ? 1L : 0L;
                         rows.Add(d);
                     }
                 }
