@@ -298,12 +298,12 @@ namespace FileLinkUI
 			if (f.Type == FrameType.Pause)
 			{
 				Dictionary<string, object> p = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body)));
-				string fid = Json.Str(p, "fid"); bool pa = Json.Long(p, "pause") > 0;
+				string fid = Json.Str(p, "fid"); bool paused = Json.Long(p, "pause") > 0;
 				Xfer t = FindByFid(fid);
 				// A pause or resume from the peer clears the local pause; on resume of a receive
 				// task, buffered chunks are copied out under the lock and written outside it in
 				// arrival order.
-				if (t != null) { t.PeerPaused = pa; t.Paused = false; t.State = pa ? "pause" : "run"; if (!pa && t.Dir == 1) { List<byte[]> bufw; lock (t.PauseBuf) { bufw = new List<byte[]>(t.PauseBuf); t.PauseBuf.Clear(); } for (int k = 0; k < bufw.Count; k++) WriteIncoming(t, bufw[k]); } Log((pa ? "对方暂停：" : "对方继续：") + t.Name); TasksDirty(); }
+				if (t != null) { t.PeerPaused = paused; t.Paused = false; t.State = paused ? "pause" : "run"; if (!paused && t.Dir == 1) { List<byte[]> buffered; lock (t.PauseBuf) { buffered = new List<byte[]>(t.PauseBuf); t.PauseBuf.Clear(); } for (int k = 0; k < buffered.Count; k++) WriteIncoming(t, buffered[k]); } Log((paused ? "对方暂停：" : "对方继续：") + t.Name); TasksDirty(); }
 				return;
             }
             if (f.Type == FrameType.Cancel) { Dictionary<string, object> cc = Json.Dict(Json.Parse(Encoding.UTF8.GetString(f.Body))); ApplyRemoteCancel(FindByFid(Json.Str(cc, "fid"))); return; }
