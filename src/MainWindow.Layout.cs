@@ -32,19 +32,19 @@ namespace FileLinkUI {
             Grid.SetColumn(leftCol, 0);
             body.Children.Add(leftCol);
 
-            Grid root = new Grid();
-            leftCol.Child = root;
+            Grid colGrid = new Grid();
+            leftCol.Child = colGrid;
             // Fixed header, star list, Auto footer: the footer takes its natural height at the
             // bottom, and the list gets whatever height remains, so a long list scrolls instead of
             // pushing the cards off screen.
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(44) });       // 标题行
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // 列表区
-            root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });          // 合并卡贴底
+            colGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(44) });       // 标题行
+            colGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // 列表区
+            colGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });          // 合并卡贴底
 
             // —— 标题行：节点计数 + 重新扫描
             Grid head = new Grid();
             Grid.SetRow(head, 0);
-            root.Children.Add(head);
+            colGrid.Children.Add(head);
             head.Margin = new Thickness(16, 0, 12, 0);
             // Star title column plus Auto button column keeps the rescan button flush right at
             // whatever width the panel has.
@@ -99,7 +99,7 @@ namespace FileLinkUI {
                 Padding = new Thickness(8, 2, 8, 0)
             };
             Grid.SetRow(scroll, 1);
-            root.Children.Add(scroll);
+            colGrid.Children.Add(scroll);
             // peerPanel is the list container other code fills. The viewer shows a vertical bar
             // only when its content is taller than the star row.
             peerPanel = new StackPanel { };
@@ -108,7 +108,7 @@ namespace FileLinkUI {
             // —— 合并卡：体征
             StackPanel footBox = new StackPanel { Margin = new Thickness(12, 8, 12, 12) };
             Grid.SetRow(footBox, 2);
-            root.Children.Add(footBox);
+            colGrid.Children.Add(footBox);
             Border merge = new Border {
                 Background = Hex("#FF0F141E"), CornerRadius = new CornerRadius(10), BorderBrush = Hex(CLine),
                 BorderThickness = new Thickness(1), Padding = new Thickness(6, 8, 6, 8),
@@ -244,20 +244,20 @@ namespace FileLinkUI {
             Grid.SetRow(card, 0);
             main.Children.Add(card);
 
-            Grid root = new Grid();
+            Grid cardGrid = new Grid();
             // A 1-pixel margin keeps child content inside the card's 1-pixel border.
-            root.Margin = new Thickness(1);
-            card.Child = root;
+            cardGrid.Margin = new Thickness(1);
+            card.Child = cardGrid;
             // 38 px status row, star link area, 26 px bottom bar; only the middle row grows with
             // the window.
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(38) });     // 状态行
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // 链路区
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(26) });  // 底栏
+            cardGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(38) });     // 状态行
+            cardGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // 链路区
+            cardGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(26) });  // 底栏
 
             // —— 状态行
             Grid topBar = new Grid();
             Grid.SetRow(topBar, 0);
-            root.Children.Add(topBar);
+            cardGrid.Children.Add(topBar);
             topBar.Margin = new Thickness(16, 0, 16, 0);
             // Title, star spacer, state, disconnect: the empty star column 1 pushes the state box
             // and the button to the right edge.
@@ -316,7 +316,7 @@ namespace FileLinkUI {
             // —— 链路区：左 本机 · 中间传输区 · 右 对端；最右侧为吞吐
             Grid linkRow = new Grid { Margin = new Thickness(16, 0, 16, 0) };
             Grid.SetRow(linkRow, 1);
-            root.Children.Add(linkRow);
+            cardGrid.Children.Add(linkRow);
             linkContent = linkRow;
             // Columns are 1.15*, 1 px and 1*. The middle column gets no child here, so it adds
             // only a 1-pixel gap. For example, 431 px of width leaves 430 px for the star columns:
@@ -446,7 +446,7 @@ namespace FileLinkUI {
             Grid bottomBar = new Grid();
             bottomBar.Margin = new Thickness(16, 0, 16, 0);
             Grid.SetRow(bottomBar, 2);
-            root.Children.Add(bottomBar);
+            cardGrid.Children.Add(bottomBar);
             // Auto chips and a star ticker column: the chips keep their natural width, and the
             // ticker gets the rest.
             bottomBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -475,7 +475,7 @@ namespace FileLinkUI {
 
             // —— 门层置于最后以显示在最上层
             linkGate = BuildLinkGate();
-            root.Children.Add(linkGate);
+            cardGrid.Children.Add(linkGate);
         }
 
 
