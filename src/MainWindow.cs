@@ -441,8 +441,8 @@ namespace FileLinkUI {
             // transparent page buttons and an 8-wide rounded thumb that brightens on hover.
             // Merging it into the window resources applies it to scrollbars under this window.
             try {
-                ResourceDictionary sb = (ResourceDictionary)System.Windows.Markup.XamlReader.Parse(scrollBarTemplate);
-                Resources.MergedDictionaries.Add(sb);
+                ResourceDictionary rd = (ResourceDictionary)System.Windows.Markup.XamlReader.Parse(scrollBarTemplate);
+                Resources.MergedDictionaries.Add(rd);
             } catch (Exception ex) {
                 // 如果 XAML 写错，不要静默吞掉
                 File.AppendAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ui.log"), ex.Message + "\r\n");
@@ -457,7 +457,7 @@ namespace FileLinkUI {
             // Implicit styles for ToolTip, ContextMenu, MenuItem and Separator inside this window.
             // The MenuItem template shows only the Header, with a highlight background on hover
             // and a muted foreground when disabled.
-            const string css =
+            const string popupStyles =
                 "<ResourceDictionary\n" +
                 "  xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'\n" +
                 "  xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>\n" +
@@ -527,7 +527,7 @@ namespace FileLinkUI {
             // Same merge as the scrollbar styles; failures are logged with a "popup: " prefix so
             // the two sources can be told apart in ui.log.
             try {
-                ResourceDictionary rd = (ResourceDictionary)System.Windows.Markup.XamlReader.Parse(css);
+                ResourceDictionary rd = (ResourceDictionary)System.Windows.Markup.XamlReader.Parse(popupStyles);
                 Resources.MergedDictionaries.Add(rd);
             } catch (Exception ex) {
                 File.AppendAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ui.log"), "popup: " + ex.Message + "\r\n");
@@ -603,8 +603,8 @@ namespace FileLinkUI {
             // or the first child is not a Border.
             ToggleSettings();
             if (settingsStack != null && settingsStack.Children.Count > 0) {
-                Border b1 = settingsStack.Children[0] as Border;
-                if (b1 != null) b1.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice, 0) {
+                Border firstItem = settingsStack.Children[0] as Border;
+                if (firstItem != null) firstItem.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice, 0) {
                     RoutedEvent = UIElement.MouseEnterEvent
                 });
             }
