@@ -34,7 +34,7 @@ namespace FileLinkUI
             row.CornerRadius = new CornerRadius(10);
             row.Margin = new Thickness(0, 0, 0, 6);
             row.Background = Hex("#FF141B27");
-            row.BorderBrush = (SolidColorBrush)Brushes.Transparent;
+            row.BorderBrush = Brushes.Transparent;
             row.BorderThickness = new Thickness(1);
             // The fixed 84 px height is split between the star-sized content row and the
             // auto-sized row that holds the progress bar.
@@ -217,7 +217,7 @@ namespace FileLinkUI
             Border b = new Border();
             b.Width = 26; b.Height = 26;
             b.CornerRadius = new CornerRadius(7);
-            b.Background = (SolidColorBrush)Brushes.Transparent;
+            b.Background = Brushes.Transparent;
             b.Cursor = Cursors.Hand;
             b.ToolTip = tip;
             b.Margin = new Thickness(2, 0, 0, 0);
@@ -232,7 +232,7 @@ namespace FileLinkUI
             b.Child = p;
 
             b.MouseEnter += (s, e) => { b.Background = Hex("#FF263042"); p.Fill = Hex(CText); };
-            b.MouseLeave += (s, e) => { b.Background = (SolidColorBrush)Brushes.Transparent; p.Fill = Hex(CMute); };
+            b.MouseLeave += (s, e) => { b.Background = Brushes.Transparent; p.Fill = Hex(CMute); };
             // Marking the event handled stops the click from bubbling to the row or other
             // ancestors before the callback runs.
             b.MouseLeftButtonUp += (s, e) => { e.Handled = true; onClick(s, e); };
