@@ -389,8 +389,8 @@ namespace FileLinkUI
                 // Without a direct link, selects the peer if needed, parks the task in
                 // resumeAfterLink, resets the gate flags and starts connecting instead of retrying
                 // now.
-                int gi = peers.IndexOf(peer);
-                if (gi >= 0 && gi != sel) SelectPeer(gi);
+                int idx = peers.IndexOf(peer);
+                if (idx >= 0 && idx != sel) SelectPeer(idx);
                 resumeAfterLink = t;
                 gateBusy = false; gateFailShown = false; gatePeer = null;
                 RefreshLinkMode();
@@ -466,7 +466,7 @@ namespace FileLinkUI
             // true, so the announcement is not repeated.
             if (!gateBusy && !curReady && tickCount % 2 == 0) {
                 for (int i = 0; i < peers.Count; i++)
-                    if (engine.LinkReady(peers[i].Id)) { String nm0 = peers[i].Name; SelectPeer(i); Toast("已与 " + nm0 + " 建立直连"); AddTicker("对方已连接：" + nm0); break; }
+                    if (engine.LinkReady(peers[i].Id)) { String nm = peers[i].Name; SelectPeer(i); Toast("已与 " + nm + " 建立直连"); AddTicker("对方已连接：" + nm); break; }
             }
             if ((tickCount % 12 == 0) && !gateBusy && sel >= 0) RefreshLinkMode();
 
@@ -493,8 +493,8 @@ namespace FileLinkUI
                     x.Bar.Value = t.Progress < 0 ? 0 : (t.Progress > 100 ? 100 : t.Progress);
                     // Bar color by state: warning for pause and accepted wait, danger for fail,
                     // green for done, signal color otherwise.
-                    string wc = t.State == "pause" ? CWarn : (t.State == "wait" && t.Accepted ? CWarn : (t.State == "fail" ? CDanger : (t.State == "done" ? "#FF4BD07E" : CSignal)));
-                    x.Bar.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(wc));
+                    string barColor = t.State == "pause" ? CWarn : (t.State == "wait" && t.Accepted ? CWarn : (t.State == "fail" ? CDanger : (t.State == "done" ? "#FF4BD07E" : CSignal)));
+                    x.Bar.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(barColor));
                 }
                 x.Meta.Text = MetaText(t);
                 if (x.Last != t.State) { x.Last = t.State; changed = true; }
@@ -512,8 +512,8 @@ namespace FileLinkUI
                     : FmtBytes(engine.TotalBytes()) + " / " + FmtBytes(engine.TotalSize());
             }
             if (tickCount % 10 == 0 && lkElapsed != null) {
-                Peer cur2 = (sel >= 0 && sel < peers.Count) ? peers[sel] : null;
-                Link cl = cur2 != null ? engine.GetLink(cur2.Id) : null;
+                Peer selPeer = (sel >= 0 && sel < peers.Count) ? peers[sel] : null;
+                Link cl = selPeer != null ? engine.GetLink(selPeer.Id) : null;
                 lkElapsed.Text = cl != null ? ("· " + LinkAge(cl.Since)) : "";
             }
             if (tickCount % 18 == 0 && tickerLog.Count > 0) {
