@@ -530,7 +530,7 @@ namespace FileLinkUI
                     ? ("已连接 · 端到端加密 · 房间 " + engine.Room + " · 监听 :" + engine.ListenPort)
                     : ("信令未连接 · 正在重试 " + engine.LastError);
             }
-            if (statusRight != null) statusRight.Text = engine.Online ? ("在线节点 " + peers.Count + " · v1.0.22") : "离线 · v1.0.22";
+            if (statusRight != null) statusRight.Text = engine.Online ? ("在线节点 " + peers.Count + " · v" + AutoUpdate.MyVersion) : "离线 · v" + AutoUpdate.MyVersion;
         }
     }
 }
