@@ -58,12 +58,12 @@ namespace FileLinkUI
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid q = new Grid { Width = 52, Height = 52, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-            p.Children.Add(q);
+            Grid orb = new Grid { Width = 52, Height = 52, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            p.Children.Add(orb);
             // The 52 px ring is 6 px wider than the disc. It sits in the same single-cell grid, so
             // it stays centred behind the disc while it grows from its middle, because
             // RenderTransformOrigin is 0.5, 0.5.
-            Ellipse e = new Ellipse
+            Ellipse ring = new Ellipse
             {
                 Width = 52,
                 Height = 52,
@@ -73,9 +73,9 @@ namespace FileLinkUI
             };
             // The pulse flag only hides or shows the ring. The scale and fade animations below
             // start either way.
-            e.Visibility = pulse ? Visibility.Visible : Visibility.Collapsed;
+            ring.Visibility = pulse ? Visibility.Visible : Visibility.Collapsed;
             System.Windows.Media.ScaleTransform st = new System.Windows.Media.ScaleTransform(1.0, 1.0);
-            e.RenderTransform = st;
+            ring.RenderTransform = st;
             // One animation object drives both ScaleX and ScaleY, so the ring grows evenly from 52
             // px to about 75 px (52 × 1.45) every 1.9 s and then jumps back.
             System.Windows.Media.Animation.DoubleAnimation pa = new System.Windows.Media.Animation.DoubleAnimation(1.0, 1.45, new Duration(TimeSpan.FromSeconds(1.9)));
@@ -87,10 +87,10 @@ namespace FileLinkUI
             // notice.
             System.Windows.Media.Animation.DoubleAnimation fa = new System.Windows.Media.Animation.DoubleAnimation(0.55, 0.0, new Duration(TimeSpan.FromSeconds(1.9)));
             fa.RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever;
-            e.BeginAnimation(System.Windows.UIElement.OpacityProperty, fa);
-            q.Children.Add(e);
+            ring.BeginAnimation(System.Windows.UIElement.OpacityProperty, fa);
+            orb.Children.Add(ring);
             // A corner radius of 23 on a 46 px square turns the border into a full circle.
-            Border m = new Border
+            Border disc = new Border
             {
                 Width = 46,
                 Height = 46,
@@ -104,7 +104,7 @@ namespace FileLinkUI
             // ShadowDepth 0 places the shadow straight under the disc, so it shows as an even halo
             // of the signal colour rather than an offset drop shadow.
             if (glow)
-                m.Effect = new DropShadowEffect
+                disc.Effect = new DropShadowEffect
                 {
                     Color = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(CSignal),
                     BlurRadius = 16,
@@ -113,8 +113,8 @@ namespace FileLinkUI
                 };
             // The initial gets no text here. Callers fill it through the out parameter.
             initial = new System.Windows.Controls.TextBlock { FontSize = 15, FontWeight = FontWeights.Bold, Foreground = Hex(fg), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            m.Child = initial;
-            q.Children.Add(m);
+            disc.Child = initial;
+            orb.Children.Add(disc);
             // MaxWidth matches the 96 px node column, so long names end in an ellipsis instead of
             // spilling into the middle column.
             nameTb = new System.Windows.Controls.TextBlock { Text = name, FontSize = 11.5, FontWeight = FontWeights.Bold, Foreground = Hex(CText), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, MaxWidth = 96, Margin = new Thickness(0, 7, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis, TextAlignment = TextAlignment.Center };
@@ -131,9 +131,9 @@ namespace FileLinkUI
         /// </summary>
         private StackPanel GateLocalNode()
         {
-            System.Windows.Controls.TextBlock a, nm, sb;
-            StackPanel p = GateNode("本机", "", CLineLit, "#FF141B28", CDim, false, false, out a, out nm, out sb);
-            gateLocalSubs.Add(sb);
+            System.Windows.Controls.TextBlock initial, nameTb, subTb;
+            StackPanel p = GateNode("本机", "", CLineLit, "#FF141B28", CDim, false, false, out initial, out nameTb, out subTb);
+            gateLocalSubs.Add(subTb);
             return p;
         }
 
@@ -221,9 +221,9 @@ namespace FileLinkUI
                     (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(CSignal),
                     (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF2E7BFF"), 135)
             };
-            Grid oc = new Grid();
-            oc.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            oc.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            Grid okContent = new Grid();
+            okContent.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            okContent.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             // Stretch.Uniform fits the path geometry into the 12 px box whatever its own
             // coordinates are, keeping its proportions.
             System.Windows.Shapes.Path arrow = new System.Windows.Shapes.Path
@@ -236,7 +236,7 @@ namespace FileLinkUI
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 7, 0)
             };
-            oc.Children.Add(arrow);
+            okContent.Children.Add(arrow);
             this.gateOkLabel = new System.Windows.Controls.TextBlock
             {
                 Text = "确认连接",
@@ -246,10 +246,10 @@ namespace FileLinkUI
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(this.gateOkLabel, 1);
-            oc.Children.Add(this.gateOkLabel);
-            oc.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-            oc.VerticalAlignment = VerticalAlignment.Center;
-            this.gateOk.Child = oc;
+            okContent.Children.Add(this.gateOkLabel);
+            okContent.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            okContent.VerticalAlignment = VerticalAlignment.Center;
+            this.gateOk.Child = okContent;
             // Hover feedback only changes opacity, so the gradient stays the same.
             this.gateOk.MouseEnter += (s, ev) => { this.gateOk.Opacity = 0.88; };
             this.gateOk.MouseLeave += (s, ev) => { this.gateOk.Opacity = 1.0; };
@@ -277,13 +277,13 @@ namespace FileLinkUI
             Grid.SetRow(gateCHint, 2);
             mid.Children.Add(gateCHint);
 
-            System.Windows.Controls.TextBlock ii, cn, cs;
+            System.Windows.Controls.TextBlock initial, nameTb, subTb;
             // Remote placeholder showing "—" with no pulse or glow. Its three text blocks are
             // saved in the gateC* fields for later updates.
-            StackPanel rp = GateNode("—", "", CLineLit, "#FF141B28", CText, false, false, out ii, out cn, out cs);
+            StackPanel rp = GateNode("—", "", CLineLit, "#FF141B28", CText, false, false, out initial, out nameTb, out subTb);
             Grid.SetColumn(rp, 2);
             frame.Children.Add(rp);
-            gateCInit = ii; gateCName = cn; gateCSub = cs;
+            gateCInit = initial; gateCName = nameTb; gateCSub = subTb;
             return frame;
         }
 
@@ -392,13 +392,13 @@ namespace FileLinkUI
             Grid.SetColumn(cancel, 1);
             row3.Children.Add(cancel);
 
-            System.Windows.Controls.TextBlock rm, rn, rs;
+            System.Windows.Controls.TextBlock initial, nameTb, subTb;
             // Unlike the other two panels, this remote node uses the signal colour with both pulse
             // and glow turned on. Its blocks are saved in the gateP* fields.
-            StackPanel rp = GateNode("—", "", CSignal, "#FF10231F", CSignal, true, true, out rm, out rn, out rs);
+            StackPanel rp = GateNode("—", "", CSignal, "#FF10231F", CSignal, true, true, out initial, out nameTb, out subTb);
             Grid.SetColumn(rp, 2);
             frame.Children.Add(rp);
-            this.gatePInit = rm; this.gatePName = rn; this.gatePSub = rs;
+            this.gatePInit = initial; this.gatePName = nameTb; this.gatePSub = subTb;
             return frame;
         }
 
@@ -455,9 +455,9 @@ namespace FileLinkUI
             seg.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             seg.Children.Add(GateDash(0, "#FF7A3038"));
             // With size 24 the × glyph is drawn at about 10 px (24 × 0.42).
-            Border fx = GateMark("×", "#FF4A2530", "#FF1A1116", CDanger, 24);
-            Grid.SetColumn(fx, 1);
-            seg.Children.Add(fx);
+            Border failMark = GateMark("×", "#FF4A2530", "#FF1A1116", CDanger, 24);
+            Grid.SetColumn(failMark, 1);
+            seg.Children.Add(failMark);
             System.Windows.Shapes.Rectangle dash1 = GateDash(1, "#FF7A3038");
             Grid.SetColumn(dash1, 2);
             seg.Children.Add(dash1);
@@ -497,13 +497,13 @@ namespace FileLinkUI
             Grid.SetRow(actions, 3);
             mid.Children.Add(actions);
 
-            System.Windows.Controls.TextBlock rm, rn, rs;
+            System.Windows.Controls.TextBlock initial, nameTb, subTb;
             // Remote placeholder in muted red colours with no pulse or glow. Its blocks are saved
             // in the gateF* fields for later updates.
-            StackPanel rp = GateNode("—", "", "#FF4A2530", "#FF1A1116", CMute, false, false, out rm, out rn, out rs);
+            StackPanel rp = GateNode("—", "", "#FF4A2530", "#FF1A1116", CMute, false, false, out initial, out nameTb, out subTb);
             Grid.SetColumn(rp, 2);
             frame.Children.Add(rp);
-            this.gateFInit = rm; this.gateFName = rn; this.gateFSub = rs;
+            this.gateFInit = initial; this.gateFName = nameTb; this.gateFSub = subTb;
             return frame;
         }
     }
