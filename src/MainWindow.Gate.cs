@@ -50,16 +50,16 @@ namespace FileLinkUI
             track.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
             track.Children.Add(GateDash(0,"#FF232C3C"));
             Border badge=GateMark("…","#FF232C3C","#FF121824",CMute,26); Grid.SetColumn(badge,1); track.Children.Add(badge);
-            Rectangle d2=GateDash(1,"#FF232C3C"); Grid.SetColumn(d2,2); track.Children.Add(d2);
+            Rectangle dash1=GateDash(1,"#FF232C3C"); Grid.SetColumn(dash1,2); track.Children.Add(dash1);
             gateNSub=new TextBlock{Text="",FontSize=9.5,Foreground=Hex(CMute),TextAlignment=TextAlignment.Center,
                 HorizontalAlignment=HorizontalAlignment.Center,MaxWidth=430,TextWrapping=TextWrapping.Wrap,LineHeight=15,Margin=new Thickness(0,8,0,0)};
             Grid.SetRow(gateNSub,2); mid.Children.Add(gateNSub);
             // GateNode hands back its initial, name and subtitle text blocks through out
             // parameters, so later code can rewrite them via the gateN* fields without walking the
             // tree.
-            TextBlock ti,rn,rs; StackPanel rt=GateNode("未选择","—","#FF232C3C","#FF11161F",CMute,false,false,out ti,out rn,out rs);
+            TextBlock initial,nameTb,subTb; StackPanel rt=GateNode("未选择","—","#FF232C3C","#FF11161F",CMute,false,false,out initial,out nameTb,out subTb);
             Grid.SetColumn(rt,2); g.Children.Add(rt);
-            gateNInit=ti; gateNName=rn; gateNRightSub=rs;
+            gateNInit=initial; gateNName=nameTb; gateNRightSub=subTb;
             return g;
         }
         /// <summary>
@@ -296,9 +296,9 @@ namespace FileLinkUI
                 // Stage 3 marks chip indices 0 to 2 as done.
                 SetGateProgress(100); SetGateChips(3);
                 if(gatePStep!=null)gatePStep.Text="直连已建立";
-                Peer d=PeerById(pid);
-                Toast("已与 "+(d!=null?d.Name:"对方")+" 建立直连");
-                if(d!=null)AddTicker("直连已建立："+d.Name);
+                Peer p=PeerById(pid);
+                Toast("已与 "+(p!=null?p.Name:"对方")+" 建立直连");
+                if(p!=null)AddTicker("直连已建立："+p.Name);
                 if(resumeAfterLink!=null){
                     // resumeAfterLink is cleared even when it belongs to another peer; in that
                     // case it is dropped without a retry.
@@ -322,8 +322,8 @@ namespace FileLinkUI
             // Incoming attempt branch. It ends if the peer disappears, goes offline or stops
             // engaging, and it hands over to the linked scene once the link is ready.
             if(gateRemote && gatePeer!=null){
-                Peer p0=PeerById(gatePeer);
-                if(p0==null || !p0.Online || !engine.RemoteEngaged(gatePeer)){ LeaveRemoteGate(); RefreshLinkMode(); return; }
+                Peer remotePeer=PeerById(gatePeer);
+                if(remotePeer==null || !remotePeer.Online || !engine.RemoteEngaged(gatePeer)){ LeaveRemoteGate(); RefreshLinkMode(); return; }
                 if(engine.LinkReady(gatePeer)){ RefreshLinkMode(); return; }
                 int st=engine.LinkStage(gatePeer);
                 double el=(DateTime.Now-gateSince).TotalSeconds;
@@ -343,7 +343,7 @@ namespace FileLinkUI
                     else if(el>45)gatePStep.Text="对方仍在连接，网络限制较强，继续配合穿透…";
                     else gatePStep.Text=(st==2?"正在加密握手与身份校验…":(st==1?"对方已发起，正在配合穿透 NAT…":"对方正在连接你，正在交换地址…"));
                 }
-                if(gatePSub!=null)gatePSub.Text=NodeSub(p0);
+                if(gatePSub!=null)gatePSub.Text=NodeSub(remotePeer);
                 // The incoming scene gives up after 210 seconds with no failure card; it just
                 // returns to whatever scene RefreshLinkMode picks.
                 if(el>210){ LeaveRemoteGate(); RefreshLinkMode(); }
