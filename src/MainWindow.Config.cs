@@ -262,7 +262,7 @@ namespace FileLinkUI
                 // Every field is trimmed. The room code is upper-cased, so typing "ab12cd"
                 // connects to room "AB12CD".
                 string s = cfgServer.Text.Trim(), rm = cfgRoom.Text.Trim().ToUpperInvariant(),
-                       nm = cfgName.Text.Trim(), dd = cfgDir.Text.Trim();
+                       nm = cfgName.Text.Trim(), dir = cfgDir.Text.Trim();
                 if (s.Length == 0 || rm.Length == 0) { Toast("信令服务器与房间口令不能为空"); return; }
                 // An empty nickname is replaced only for this connection; the text box is not
                 // updated.
@@ -270,14 +270,14 @@ namespace FileLinkUI
                 // An empty receive folder is reset to Downloads\互传 under the user profile. The
                 // value is written back into the box so WriteCfg, which reads the boxes, stores
                 // it.
-                if (dd.Length == 0) { dd = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "互传"); cfgDir.Text=dd; }
+                if (dir.Length == 0) { dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "互传"); cfgDir.Text=dir; }
                 // Shown first, so a write failure or an engine error notice replaces it.
                 Toast("已保存，正在连接信令服务器");
                 WriteCfg();
                 // The card is hidden before connecting, so the status text and any engine error
                 // notice appear over the main view.
                 HideConfig();
-                ApplyConfig(s, rm, nm, dd);
+                ApplyConfig(s, rm, nm, dir);
             }
             catch (Exception ex) { Toast("保存失败："+ex.Message); }
         }
@@ -287,12 +287,12 @@ namespace FileLinkUI
         /// it shows the values Start produced. Any non-empty engine.LastError is then shown as a
         /// notice.
         /// </summary>
-        private void ApplyConfig(string srv, string rm, string nm, string dd)
+        private void ApplyConfig(string srv, string rm, string nm, string dir)
         {
             if (myName != null && nm.Length > 0) myName.Text = Initial(nm);
             if (roomLabel != null) roomLabel.Text = rm;
             if (statusLeft != null) statusLeft.Text = "正在连接 " + srv + " · 房间 " + rm;
-            engine.Start(srv, rm, nm, dd, false);
+            engine.Start(srv, rm, nm, dir, false);
             if (meSub != null) meSub.Text = engine.LocalIp() + " · :" + engine.ListenPort;
             if (engine.LastError.Length > 0) Toast(engine.LastError);
         }
