@@ -143,9 +143,9 @@ namespace FileLinkUI
                 // The action is copied to a local first because HideAsk sets askOnOk to null;
                 // reading the field afterwards would always give null. Hiding first also means the
                 // card is already closed if the action opens a new prompt through ShowAsk.
-                Action bg = askOnOk;
+                Action onOk = askOnOk;
                 HideAsk();
-                if (bg != null) bg();
+                if (onOk != null) onOk();
             };
             Grid.SetColumn(askOk, 2);
             foot.Children.Add(askOk);
@@ -270,11 +270,10 @@ namespace FileLinkUI
                 ring.Child = new TextBlock { Text = "i", FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Hex("#FF22E3A6"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(ring, 0);
                 head.Children.Add(ring);
-                TextBlock w2 = new TextBlock { Text = title, FontSize = 14.5, FontWeight = FontWeights.Bold, Foreground = Hex("#FFE9EFF9"), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
-                Grid.SetColumn(w2, 1);
-                head.Children.Add(w2);
-                TextBlock w3 = new TextBlock { Text = body, FontSize = 11.5, Foreground = Hex("#FF94A0B5"), TextWrapping = TextWrapping.Wrap, LineHeight = 21, Margin = new Thickness(0, 15, 0, 0) };
-                cs.Children.Add(w3);
+                TextBlock titleText = new TextBlock { Text = title, FontSize = 14.5, FontWeight = FontWeights.Bold, Foreground = Hex("#FFE9EFF9"), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                Grid.SetColumn(titleText, 1);
+                head.Children.Add(titleText);
+                cs.Children.Add(new TextBlock { Text = body, FontSize = 11.5, Foreground = Hex("#FF94A0B5"), TextWrapping = TextWrapping.Wrap, LineHeight = 21, Margin = new Thickness(0, 15, 0, 0) });
 
                 cs.Children.Add(ok);
 
