@@ -239,14 +239,14 @@ namespace FileLinkUI
                 {
                     Height = 36, CornerRadius = new CornerRadius(8), Cursor = Cursors.Hand,
                     Margin = new Thickness(0, 20, 0, 0),
-                    Background = new LinearGradientBrush((Color)ColorConverter.ConvertFromString("#FF22E3A6"), (Color)ColorConverter.ConvertFromString("#FF2E7BFF"), 135)
+                    Background = new LinearGradientBrush((Color)ColorConverter.ConvertFromString(CSignal), (Color)ColorConverter.ConvertFromString("#FF2E7BFF"), 135)
                 };
                 ok.Child = new TextBlock { Text = "知道了", FontSize = 12, FontWeight = FontWeights.Bold, Foreground = Hex("#FF06121A"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 ok.MouseEnter += delegate { ok.Opacity = 0.88; };
                 ok.MouseLeave += delegate { ok.Opacity = 1.0; };
                 ok.MouseLeftButtonUp += delegate { w.Close(); };
 
-                Border container = new Border { CornerRadius = new CornerRadius(14), Background = Hex("#FF121824"), BorderBrush = Hex("#FF2C3850"), BorderThickness = new Thickness(1), Padding = new Thickness(24, 22, 24, 20), Margin = new Thickness(14) };
+                Border container = new Border { CornerRadius = new CornerRadius(14), Background = Hex("#FF121824"), BorderBrush = Hex(CLineLit), BorderThickness = new Thickness(1), Padding = new Thickness(24, 22, 24, 20), Margin = new Thickness(14) };
                 w.Content = container;
                 // Walks from the pressed element up the visual tree. If it reaches the OK button,
                 // the handler returns so the click can still close the window; a press anywhere
@@ -267,13 +267,13 @@ namespace FileLinkUI
                 head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 cs.Children.Add(head);
                 Border ring = new Border { Width = 30, Height = 30, CornerRadius = new CornerRadius(15), Background = Hex("#FF10231F"), BorderBrush = Hex("#FF1D4A3C"), BorderThickness = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
-                ring.Child = new TextBlock { Text = "i", FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Hex("#FF22E3A6"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+                ring.Child = new TextBlock { Text = "i", FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Hex(CSignal), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(ring, 0);
                 head.Children.Add(ring);
-                TextBlock titleText = new TextBlock { Text = title, FontSize = 14.5, FontWeight = FontWeights.Bold, Foreground = Hex("#FFE9EFF9"), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                TextBlock titleText = new TextBlock { Text = title, FontSize = 14.5, FontWeight = FontWeights.Bold, Foreground = Hex(CText), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
                 Grid.SetColumn(titleText, 1);
                 head.Children.Add(titleText);
-                cs.Children.Add(new TextBlock { Text = body, FontSize = 11.5, Foreground = Hex("#FF94A0B5"), TextWrapping = TextWrapping.Wrap, LineHeight = 21, Margin = new Thickness(0, 15, 0, 0) });
+                cs.Children.Add(new TextBlock { Text = body, FontSize = 11.5, Foreground = Hex(CDim), TextWrapping = TextWrapping.Wrap, LineHeight = 21, Margin = new Thickness(0, 15, 0, 0) });
 
                 cs.Children.Add(ok);
 
