@@ -491,9 +491,9 @@ namespace FileLinkUI {
             if (auto) { start(); return; }
             if (shotPath == null) return;
             // 截图取证：按 forceState 摆出对应状态，截完退出
-            int fs0 = forceState < 0 ? 0 : (forceState > 3 ? 3 : forceState);
-            setState(fs0);
-            if (fs0 == 1) { long sz = info.Size > 0 ? info.Size : 263168; later(300, () => showProg(sz * 42 / 100, sz)); }
+            int shotState = forceState < 0 ? 0 : (forceState > 3 ? 3 : forceState);
+            setState(shotState);
+            if (shotState == 1) { long sz = info.Size > 0 ? info.Size : 263168; later(300, () => showProg(sz * 42 / 100, sz)); }
             later(1200, () => { snap(); w.Close(); if (Application.Current != null) Application.Current.Shutdown(); });
         }
     }
