@@ -159,7 +159,7 @@ namespace FileLinkUI {
             Root.Children.Add(dot);
             // Redraw uses ActualWidth and ActualHeight, which are zero until layout, so the size
             // change after layout triggers the first real drawing.
-            Root.SizeChanged += (s2,e2)=>Redraw();
+            Root.SizeChanged += (s,e)=>Redraw();
         }
         public void SetBaseline(bool on){ baseline = on; Redraw(); }
         public void Resize(){ Redraw(); }
@@ -282,9 +282,9 @@ namespace FileLinkUI {
             // "R" keeps the double exact on reparse, but 2.0 is written as 2, which Parse reads
             // back as a long.
             if(o is double){sb.Append(((double)o).ToString("R", System.Globalization.CultureInfo.InvariantCulture));return;}
-            var dmm = o as System.Collections.Generic.IDictionary<string,object>;
-            if(dmm!=null){ sb.Append('{'); bool first=true;
-                foreach(var kv in dmm){ if(!first)sb.Append(',');first=false; Quote(kv.Key,sb); sb.Append(':'); Ser(kv.Value,sb); } sb.Append('}'); return; }
+            var dict = o as System.Collections.Generic.IDictionary<string,object>;
+            if(dict!=null){ sb.Append('{'); bool first=true;
+                foreach(var kv in dict){ if(!first)sb.Append(',');first=false; Quote(kv.Key,sb); sb.Append(':'); Ser(kv.Value,sb); } sb.Append('}'); return; }
             // Lists of reference types, such as List<string>, match IEnumerable<object> through
             // covariance.
             var lst = o as System.Collections.Generic.IEnumerable<object>;
