@@ -582,7 +582,7 @@ namespace FileLinkUI
                         Peer now = FindPeer(peerId);
                         if (DateTime.Now >= nextAdvert)
                         {
-                            MarkUrgent(peerId, HitHintFreshMinutes);
+                            MarkUrgent(peerId, 30);
                             // The first advertisement is sent as "connect", later ones as "addr",
                             // each at least 3 s apart; punches are tried every 400 ms.
                             PostSignal(peerId, first ? "connect" : "addr", AddrDict(peerId));

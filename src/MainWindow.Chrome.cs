@@ -411,7 +411,7 @@ namespace FileLinkUI
                     // A null info with no error counts as up to date. The message then depends on
                     // AutoUpdate.Staged, which marks an update that is ready and applies on
                     // restart.
-                    Toast(AutoUpdate.Staged ? "已是最新（更新已就绪，重启后生效）" : "已是最新版本 v1.0.22");
+                    Toast(AutoUpdate.Staged ? "已是最新（更新已就绪，重启后生效）" : "已是最新版本 v" + AutoUpdate.MyVersion);
                 });
             });
         }
@@ -451,7 +451,7 @@ namespace FileLinkUI
             // auto-update state. The auto-update line shows one of three states: off, staged for
             // install, or on. The extra button runs CheckUpdateManual after the card closes.
             ShowInfo("关于 FileLink",
-                "FileLink  v1.0.22\r\n\r\n" +
+                "FileLink  v" + AutoUpdate.MyVersion + "\r\n\r\n" +
                 "用户与用户直连发送文件，文件不经过任何服务器中转，\r\n" +
                 "只在你的电脑与对方电脑之间传输，私密发送，安全可靠。\r\n\r\n" +
                 "传输全程加密，只有使用同一房间口令的人才能接收；\r\n" +

@@ -52,7 +52,7 @@ namespace FileLinkUI {
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             statusLeft = new TextBlock { Text = "未连接", FontSize = 10, Foreground = Hex(CMute), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
             g.Children.Add(statusLeft);
-            statusRight = new TextBlock { Text = "v1.0.22", FontSize = 10, Foreground = Hex(CMute), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+            statusRight = new TextBlock { Text = "v" + AutoUpdate.MyVersion, FontSize = 10, Foreground = Hex(CMute), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
             Grid.SetColumn(statusRight, 1);
             g.Children.Add(statusRight);
         }

@@ -176,7 +176,7 @@ namespace FileLinkUI {
 
         // ---------- 窗口 ----------
         public MainWindow() {
-            Title = "FileLink  v1.0.22";
+            Title = "FileLink  v" + AutoUpdate.MyVersion;
             // The window icon comes from the icon associated with the running executable; any
             // failure is swallowed and the window keeps its default icon.
             try {
