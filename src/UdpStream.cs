@@ -92,12 +92,12 @@ namespace FileLinkUI
         {
             // Header is 15 bytes: two magic bytes, type at 2, session id at 3–10, big-endian
             // sequence at 11–14, payload after.
-            if (d.Length < 15) return;
+            if (d.Length < HDR) return;
             if (!SidMatches(d)) return;
             if (from != null) Remote = from;
             // Other types, including PING (4), only refresh Remote.
             byte t = d[2];
-            if (t == 1) // DATA
+            if (t == T_DATA)
             {
                 int seq = GetInt(d, 11);
                 System.Threading.Interlocked.Increment(ref gotPackets);   // 无条件计数，便于诊断「对端是否在发」
@@ -108,8 +108,8 @@ namespace FileLinkUI
                     // from ooo, leaving rcvNext=8.
                     if (seq == rcvNext)
                     {
-                        int plen = d.Length - 15;
-                        if (plen > 0) { byte[] pay = new byte[plen]; System.Buffer.BlockCopy(d, 15, pay, 0, plen); ready.Enqueue(pay); }
+                        int plen = d.Length - HDR;
+                        if (plen > 0) { byte[] pay = new byte[plen]; System.Buffer.BlockCopy(d, HDR, pay, 0, plen); ready.Enqueue(pay); }
                         rcvNext++;
                         while (ooo.ContainsKey(rcvNext)) { byte[] pay = ooo[rcvNext]; ooo.Remove(rcvNext); if (pay.Length > 0) ready.Enqueue(pay); rcvNext++; }
                         System.Threading.Monitor.PulseAll(rxLock);
@@ -118,20 +118,20 @@ namespace FileLinkUI
                     {
                         // Older duplicates and packets 2048 or more ahead are not stored but still
                         // get an ACK below.
-                        int plen = d.Length - 15; byte[] pay = new byte[plen]; if (plen > 0) System.Buffer.BlockCopy(d, 15, pay, 0, plen);
+                        int plen = d.Length - HDR; byte[] pay = new byte[plen]; if (plen > 0) System.Buffer.BlockCopy(d, HDR, pay, 0, plen);
                         ooo[seq] = pay;
                     }
                     // Called under rxLock because the ACK reads rcvNext and ooo.
                     SendAckLocked(); // 每个数据包都回 ACK（ACK 丢了对方会重传，反而立即触发 ACK — 自愈）
                 }
             }
-            else if (t == 2) // ACK
+            else if (t == T_ACK)
             {
                 // ACK layout: cumulative ack at 11–14, selective bitmap at 15–18.
                 if (d.Length < 19) return;
                 OnAck(GetInt(d, 11), GetInt(d, 15));
             }
-            else if (t == 3) // FIN
+            else if (t == T_FIN)
             {
                 // Read drains ready and then reports end of stream.
                 remoteFin = true;
@@ -185,7 +185,7 @@ namespace FileLinkUI
         private void SendAckLocked()
         {
             if (Remote == null) return;
-            byte[] p = new byte[19]; p[0] = 0xA1; p[1] = 0x5B; p[2] = 2; Buffer.BlockCopy(sid, 0, p, 3, 8);
+            byte[] p = new byte[19]; p[0] = M0; p[1] = M1; p[2] = T_ACK; Buffer.BlockCopy(sid, 0, p, 3, 8);
             PutInt(p, 11, rcvNext);
             // Example: rcvNext=10 with 12 and 13 in ooo gives mask 0b1100 = 12.
             uint mask = 0; for (int i = 0; i < 32; i++) if (ooo.ContainsKey(rcvNext + i)) mask |= (uint)(1 << i);
@@ -216,9 +216,9 @@ namespace FileLinkUI
                     if (closed) throw new System.IO.IOException("UDP 链路已关闭");
                     int plenCount = count > MTU ? MTU : count;
                     int seq = nextSeq++;
-                    pkt = new byte[15 + plenCount];
-                    pkt[0] = 0xA1; pkt[1] = 0x5B; pkt[2] = 1; Buffer.BlockCopy(sid, 0, pkt, 3, 8); PutInt(pkt, 11, seq);
-                    Buffer.BlockCopy(buffer, offset, pkt, 15, plenCount);
+                    pkt = new byte[HDR + plenCount];
+                    pkt[0] = M0; pkt[1] = M1; pkt[2] = T_DATA; Buffer.BlockCopy(sid, 0, pkt, 3, 8); PutInt(pkt, 11, seq);
+                    Buffer.BlockCopy(buffer, offset, pkt, HDR, plenCount);
                     // Each packet starts with RTO_MIN (220 ms) before its first retransmission.
                     Sent c = new Sent(); c.Pkt = pkt; c.Last = System.DateTime.Now; c.Rto = RTO_MIN;
                     inflight[seq] = c;
@@ -308,7 +308,7 @@ namespace FileLinkUI
                             var c = inflight[k];
                             if (Remote != null) udp.SendRaw(c.Pkt, Remote); c.Last = System.DateTime.Now;
                             // Backoff: 220, 440, 880, then held at 1200 ms.
-                            c.Rto = Math.Min(c.Rto * 2, 1200);
+                            c.Rto = Math.Min(c.Rto * 2, RTO_MAX);
                             System.Threading.Interlocked.Increment(ref resentPackets);
                         }
                     }
@@ -317,7 +317,7 @@ namespace FileLinkUI
                     {
                         lastKeep = System.DateTime.Now;
                         if (Remote != null)
-                        { byte[] kp = new byte[15]; kp[0] = 0xA1; kp[1] = 0x5B; kp[2] = 4; Buffer.BlockCopy(sid, 0, kp, 3, 8); udp.SendRaw(kp, Remote); }
+                        { byte[] kp = new byte[HDR]; kp[0] = M0; kp[1] = M1; kp[2] = T_PING; Buffer.BlockCopy(sid, 0, kp, 3, 8); udp.SendRaw(kp, Remote); }
                     }
                 }
                 catch (Exception) { }
@@ -329,7 +329,7 @@ namespace FileLinkUI
             // the timer resends lost ones and no data trails the FIN. Then sends FIN three times,
             // 10 ms apart, and closes.
             lock (sendLock) { int waited = 0; while (inflight.Count > 0 && !closed && waited < 20000) { System.Threading.Monitor.Wait(sendLock, 500); waited += 500; } }
-            if (Remote != null) { byte[] f = new byte[15]; f[0] = 0xA1; f[1] = 0x5B; f[2] = 3; Buffer.BlockCopy(sid, 0, f, 3, 8); for (int i = 0; i < 3; i++) { udp.SendRaw(f, Remote); System.Threading.Thread.Sleep(10); } }
+            if (Remote != null) { byte[] f = new byte[HDR]; f[0] = M0; f[1] = M1; f[2] = T_FIN; Buffer.BlockCopy(sid, 0, f, 3, 8); for (int i = 0; i < 3; i++) { udp.SendRaw(f, Remote); System.Threading.Thread.Sleep(10); } }
             Close();
         }
         public override void Close()
