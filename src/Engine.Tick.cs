@@ -423,7 +423,7 @@ namespace FileLinkUI
                 // Example: an entry saved 31 minutes ago returns 0, the same as no entry.
                 if (!hitPorts.TryGetValue(peerIp, out hit)) return 0;
                 if (!hitTimes.TryGetValue(peerIp, out when)) return 0;
-                if ((DateTime.Now - when).TotalMinutes > 30) return 0;
+                if ((DateTime.Now - when).TotalMinutes > HitHintFreshMinutes) return 0;
                 return hit;
             }
         }
